@@ -61,7 +61,7 @@ namespace Hypvmng
             else
             {
                 System.Management.ManagementObjectCollection snapshotsfortargetComputer;
-                bool success = Utility.GetVirtualSystemSnapshot(targetComputer, strChekpointUUIID, out snapshotsfortargetComputer, false, gv.wmiType);
+                Utility.GetVirtualSystemSnapshot(targetComputer, strChekpointUUIID, out snapshotsfortargetComputer, false, gv.wmiType);
                 // success ignored
 
                 System.Management.ManagementObject checkpointToDelete = null;
@@ -353,7 +353,7 @@ namespace Hypvmng
             }
 
             System.Management.ManagementObjectCollection snapshotsfortargetComputer = null;
-            bool success = Utility.GetVirtualSystemSnapshot(targetComputer, "", out snapshotsfortargetComputer, false, gv.wmiType);
+            Utility.GetVirtualSystemSnapshot(targetComputer, "", out snapshotsfortargetComputer, false, gv.wmiType);
             // success ignored
 
 
@@ -834,7 +834,7 @@ namespace Hypvmng
             }
 
             System.Management.ManagementObjectCollection snapshotsfortargetComputer = null;
-            bool success = Utility.GetVirtualSystemSnapshot(targetComputer, "", out snapshotsfortargetComputer, false, gv.wmiType);
+            Utility.GetVirtualSystemSnapshot(targetComputer, "", out snapshotsfortargetComputer, false, gv.wmiType);
             // success ignored
 
             // Form CheckPoint List

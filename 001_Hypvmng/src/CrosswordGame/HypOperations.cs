@@ -1069,7 +1069,7 @@ namespace Hypvmng
         }
 
         // This function gets the default setting object from an allocation pool
-        static private ManagementObject GetDefaultObjectFromResourcePool(ManagementObject resourcePool,
+        static internal ManagementObject GetDefaultObjectFromResourcePool(ManagementObject resourcePool,
                                                                          ManagementScope scope)
         {
             ManagementObject resultObject = null;

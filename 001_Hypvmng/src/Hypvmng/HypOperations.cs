@@ -9,7 +9,7 @@ using System.Xml.XPath;
 
 namespace Hypvmng
 {
-    public class HypOperations
+    public partial class HypOperations
     {
         #region const(VM情報ファイル/做ｽ・ｽ・ｽ)
         /// <summary>
@@ -21,6 +21,15 @@ namespace Hypvmng
         /// MicrosoftでＶＭを作成する情報クラス名例
         /// </summary>
         public const int wmiSystemClassV2 = 2;
+
+        public const uint WMI_JOB_STARTED = ReturnCode.Started;
+        public const int EC_ERROR_VM_NOT_FOUND = ErrorCodes.ErrorFindVm;
+        public const int EC_ERROR_VM_NOT_CREATE = ErrorCodes.ErrorCreateVm;
+        public const int EC_ERROR_CP_NOT_CREATE = ErrorCodes.ErrorCreateCheckpoint;
+        public const int EC_ERROR_CONVERT_RCT_SNAPSHOT = ErrorCodes.ErrorCreateReferencePoint;
+        public const int EC_ERROR_EXPORT_RCT_SNAPSHOT = ErrorCodes.ErrorExportCheckPoint;
+        public const int EC_ERROR_CHECK_POINT_IS_MISSING = ErrorCodes.ErrorGetCheckpoint;
+        public const int EC_ERROR_IMPORTDEF_FAILED = ErrorCodes.ErrorImportSystemDef;
         #endregion
 
         #region private(lockアクセス/做ｽ・ｽ・ｽ-COMPLUSvirtman)

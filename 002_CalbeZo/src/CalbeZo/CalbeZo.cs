@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-using HypervisorManagement;
+using Hypvmng;
 
 namespace CalbeZo
 {

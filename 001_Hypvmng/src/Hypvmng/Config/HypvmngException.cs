@@ -53,4 +53,14 @@ namespace Hypvmng
 
           
     }
+
+	/// <summary>Errorcodes returned by the Hyper-V operations</summary>
+	public enum HyperVErrorCodes
+	{
+		InternalError = ErrorCodes.ErrorConnection,
+		TargetComputerNotFound = ErrorCodes.ErrorFindVm,
+		ChekpointNotFound = ErrorCodes.ErrorGetCheckpoint,
+		GuestMachinesNotFound = ErrorCodes.ErrorFindZeroVm,
+		GuestInfoFailed = ErrorCodes.ErrorGetVmSettings
+	}
 }

@@ -24,6 +24,7 @@ namespace Hypvmng
         public ManagementScope m_DedupeScope;
         public ManagementScope m_CimV2Scope;
         public ManagementScope m_StorageScope;
+        public ManagementScope m_storageWmi;
         public int wmiType;
 
         // Specify the Domain and MachineName

@@ -6,6 +6,26 @@ namespace Hypvmng
     public const string DisketteController = "Microsoft Virtual Diskette Controller";
   }
 
+  /// <summary>CIM resource types used for controllers, drives and disks</summary>
+  public static class ResourceType
+  {
+    public const ushort IDE = 5;
+    public const ushort ParallelSCSIHba = 6;
+    public const ushort DriveDisk = 17;
+    public const ushort ResTypDiskDrive = 17;
+    public const ushort LogicalDisk = 31;
+    public const ushort ResTypVirtualDisk = 31;
+  }
+
+  /// <summary>Operations of PhysicalDiskOperation</summary>
+  public enum PhyDiskOperation
+  {
+    Offline = 0,
+    Online = 1,
+    Clear = 2,
+    Initialize = 3
+  }
+
   /// <summary>All this is is the MSI constants rewritten as C# constants.</summary>
   public static class ReturnCode
   {

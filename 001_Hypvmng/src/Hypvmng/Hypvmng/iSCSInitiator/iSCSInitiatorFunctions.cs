@@ -20,6 +20,34 @@ namespace ISCSI
     public string strInitiatorInstanceName;
   }
 
+  /// <summary>
+  /// Static entry points that hand on to a new MsiSCSIInitiator
+  /// </summary>
+  public static class iScsiOperator
+  {
+    public static int IscsiGetPortalalList(string strTargetMachine, string strDomain, string strUserName, string strPassword, out List<CS_PORTAL_ITEM> lstPortals)
+    {
+      return new MsiSCSIInitiator().GetPortalalList(strTargetMachine, strDomain, strUserName, strPassword, out lstPortals);
+    }
+
+    public static int IscsiAddTargetPortal(string strTargetMachine, string strDomain, string strUserName, string strPassword,
+     string strInitiatorname, string strIpAddress, ushort nPortNumber, bool bAddRemove)
+    {
+      return new MsiSCSIInitiator().AddTargetPortal(strTargetMachine, strDomain, strUserName, strPassword, strInitiatorname, strIpAddress, nPortNumber, bAddRemove);
+    }
+
+    public static int IscsiGetTargetsOnPortal(string strTargetMachine, string strDomain, string strUserName, string strPassword, string strPortalName, out List<CS_TARGET_ITEM> lstPortalTargets)
+    {
+      return new MsiSCSIInitiator().GetTargetsOnPortal(strTargetMachine, strDomain, strUserName, strPassword, strPortalName, out lstPortalTargets);
+    }
+
+    public static int IscsiConnectToTarget(out List<UInt32> nPhyDiskNums, bool bConnect, string strTargetMachine, string strDomain, string strUserName, string strPassword,
+        string TargetPortalAddress, string strTargetNodeAddress, UInt32 nPortNum)
+    {
+      return new MsiSCSIInitiator().ConnectToTarget(out nPhyDiskNums, bConnect, strTargetMachine, strDomain, strUserName, strPassword, TargetPortalAddress, strTargetNodeAddress, nPortNum);
+    }
+  }
+
   public class MsiSCSIInitiator
   {
     private string m_strQuery;
@@ -104,8 +132,8 @@ namespace ISCSI
 
       try
       {
-        gbVars.m_storageScope = new ManagementScope(buff, option);
-        gbVars.m_storageScope.Connect();
+        gbVars.m_StorageScope = new ManagementScope(buff, option);
+        gbVars.m_StorageScope.Connect();
         bstorage = true;
       }
       catch (Exception)
@@ -133,14 +161,14 @@ namespace ISCSI
         {
           buff = String.Format(@"\\{0}\root\Microsoft\Windows\Storage", strTargetMachine);
           if (isLocal) { 
-            gbVars.m_storageScope = new ManagementScope(buff, null);
+            gbVars.m_StorageScope = new ManagementScope(buff, null);
           } else
           {
-            gbVars.m_storageScope = new ManagementScope(buff, option);
+            gbVars.m_StorageScope = new ManagementScope(buff, option);
             option.Authority = String.Format("NTLMDOMAIN:{0}", strDomain);
 
         }
-          gbVars.m_storageScope.Connect();
+          gbVars.m_StorageScope.Connect();
           bstorage = true;
         }
         catch (Exception)
@@ -155,9 +183,9 @@ namespace ISCSI
         option.Authority = "";
         try
         {
-          gbVars.m_storageScope = new ManagementScope(buff, option);
+          gbVars.m_StorageScope = new ManagementScope(buff, option);
 
-          gbVars.m_storageScope.Connect();
+          gbVars.m_StorageScope.Connect();
           bstorage = true;
         }
         catch (Exception)
@@ -172,8 +200,8 @@ namespace ISCSI
         option.Authority = "";
         try
         {
-          gbVars.m_storageScope = new ManagementScope(buff, option);
-          gbVars.m_storageScope.Connect();
+          gbVars.m_StorageScope = new ManagementScope(buff, option);
+          gbVars.m_StorageScope.Connect();
         }
         catch (Exception)
         {
@@ -216,7 +244,7 @@ namespace ISCSI
       if (bAddRemove) // Add a new portal
       {
         Logger.WriteLogLine("Option Add Portal");
-        ManagementClass msIscsiTargetPortalClass = new ManagementClass(gb.m_storageScope, new ManagementPath("MSFT_iSCSITargetPortal"), null);
+        ManagementClass msIscsiTargetPortalClass = new ManagementClass(gb.m_StorageScope, new ManagementPath("MSFT_iSCSITargetPortal"), null);
         ManagementBaseObject newParams = msIscsiTargetPortalClass.GetMethodParameters("New");
         newParams["InitiatorInstanceName"] = strInitiatorname;
         newParams["TargetPortalAddress"] = strIpAddress;
@@ -272,7 +300,7 @@ namespace ISCSI
       try
       {
         var oQuery = new ObjectQuery(m_strQuery);
-        var osrch = new ManagementObjectSearcher(gVars.m_storageScope, oQuery);
+        var osrch = new ManagementObjectSearcher(gVars.m_StorageScope, oQuery);
         ManagementObjectCollection oItemList = osrch.Get();
 
         foreach (ManagementObject item in oItemList)
@@ -346,7 +374,7 @@ namespace ISCSI
       try
       {
         var oQuery = new ObjectQuery(m_strQuery);
-        var osrch = new ManagementObjectSearcher(gb.m_storageScope, oQuery);
+        var osrch = new ManagementObjectSearcher(gb.m_StorageScope, oQuery);
         ManagementObjectCollection oItemList = osrch.Get();
         if (oItemList != null)
         {

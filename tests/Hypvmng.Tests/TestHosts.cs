@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using Hypvmng;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Hypvmng.Tests
+{
+    /// <summary>The shipped stand-in hosts, and copies of them under other names in a folder of their own.</summary>
+    public static class TestHosts
+    {
+        public const string ClusterNode = "HVNODE01";
+        public const string ClusterUser = "clusteradmin";
+        public const string ClusterPassword = "Node01-Secret";
+        public const string LocalVmName = "WebServer01";
+        public const string LocalVmGuid = "5C3E4A1B-9D2F-4E8A-B6C7-1A2B3C4D5E6F";
+
+        static TestHosts()
+        {
+            Logger.SetLogFile(Path.Combine(Path.GetTempPath(), "Hypvmng.Tests.log"));
+        }
+
+        public static string Shipped(string file)
+        {
+            return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts", file));
+        }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "hypvmng-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>Runs a test against the shipped host file renamed to newName, alone in the stand-in's host folder.</summary>
+        public static void WithCopy(string file, string oldName, string newName, Action test)
+        {
+            string folder = NewFolder();
+            File.WriteAllText(Path.Combine(folder, newName + ".xml"), Shipped(file).Replace(oldName, newName));
+            string before = Environment.GetEnvironmentVariable("WMI_STANDIN_HOSTS");
+            Environment.SetEnvironmentVariable("WMI_STANDIN_HOSTS", folder);
+            try
+            {
+                test();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WMI_STANDIN_HOSTS", before);
+            }
+        }
+    }
+}

@@ -58,8 +58,9 @@ namespace System.Management
                 p = new Prop { Name = name };
                 Props.Add(p);
             }
-            if (value is ManagementBaseObject) value = ((ManagementBaseObject)value).inst.Clone();
-            if (value is ManagementBaseObject[]) value = ((ManagementBaseObject[])value).Select(o => o.inst.Clone()).ToArray();
+            if (value is ManagementBaseObject) value = ((ManagementBaseObject)value).Data.Clone();
+            if (value is object[] && ((object[])value).Length > 0 && ((object[])value).All(o => o is ManagementBaseObject))
+                value = ((object[])value).Select(o => ((ManagementBaseObject)o).Data.Clone()).ToArray();
             if (value is ManagementPath) value = ((ManagementPath)value).Path;
             p.Value = value;
             if (value != null && !(p.Type == "reference" && (value is string || value is string[])))

@@ -51,3 +51,39 @@ namespace Hypvmng.Tests
         }
     }
 }
+
+namespace Hypvmng.Tests
+{
+    using System.Linq;
+    using System.Management;
+
+    /// <summary>Reads the stand-in hosts' state through the WMI API, as a second client of the host would.</summary>
+    public static class Wmi
+    {
+        public static ManagementBaseObject[] Query(string wql, string ns = @"root\virtualization\v2", string host = ".")
+        {
+            ManagementScope scope = new ManagementScope(@"\\" + host + @"\" + ns, null);
+            return new ManagementObjectSearcher(scope, new ObjectQuery(wql)).Get().Cast<ManagementBaseObject>().ToArray();
+        }
+
+        public static ManagementObject Settings(string vmGuid, string host = ".")
+        {
+            return (ManagementObject)Query("select * from Msvm_VirtualSystemSettingData where InstanceID = 'Microsoft:" + vmGuid + "'", host: host).Single();
+        }
+
+        public static ManagementObject[] Parts(string vmGuid, string cls, string host = ".")
+        {
+            return Settings(vmGuid, host).GetRelated(cls, "Msvm_VirtualSystemSettingDataComponent", null, null, null, null, false, null)
+                .Cast<ManagementObject>().ToArray();
+        }
+
+        /// <summary>A new VM on the local host; returns its GUID.</summary>
+        public static string NewVm(string name, int generation = 2, int scsiControllers = 1)
+        {
+            string guid;
+            string root = TestHosts.NewFolder();
+            Assert.Equal(0, HypOperations.VmCreateMachine(name, 1024, 1, out guid, generation, scsiControllers, "", "", "", "", "", root, false));
+            return guid;
+        }
+    }
+}

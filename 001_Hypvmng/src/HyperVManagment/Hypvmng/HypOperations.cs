@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Collections.Concurrent;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.IO;
 using System.Threading;
@@ -410,9 +412,50 @@ namespace Hypvmng
         string strUsername,
         string strPassword)
         {
-            bool result = true;
-            return result;
+            Logger.WriteLogLine("GetVmThumbNail Start");
+            SplitAuthInfo(ref strUsername, ref strDomain);
+            int nResult = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword);
+            if (nResult > 0 && SessionManager.TransientConnectionErrorCode != nResult)
+            {
+                return false;
+            }
 
+            GlobalVars sysGlobals = SessionManager.FindSession(strTargetMachine);
+            ManagementObject objVM = sysGlobals == null ? null : Utility.GetTargetComputer(strVmName, sysGlobals.m_MngScope, strVmUUID);
+            if (objVM == null)
+            {
+                return false;
+            }
+
+            const int nWidth = 80;
+            const int nHeight = 60;
+            ManagementBaseObject inParams = sysGlobals.m_virtualSystemService.GetMethodParameters("GetVirtualSystemThumbnailImage");
+            inParams["TargetSystem"] = Utility.GetVirtualMachineSettings(objVM).Path.Path;
+            inParams["WidthPixels"] = (UInt16)nWidth;
+            inParams["HeightPixels"] = (UInt16)nHeight;
+            ManagementBaseObject outParam = sysGlobals.m_virtualSystemService.InvokeMethod("GetVirtualSystemThumbnailImage", inParams, null);
+            if ((UInt32)outParam["ReturnValue"] != 0)
+            {
+                Logger.WriteLogLine(string.Format("GetVirtualSystemThumbnailImage failed with error {0}", outParam["ReturnValue"]));
+                return false;
+            }
+
+            // ImageData holds 16 bit RGB565 pixels
+            byte[] imageData = (byte[])outParam["ImageData"];
+            using (Bitmap thumbnail = new Bitmap(nWidth, nHeight))
+            {
+                for (int y = 0; y < nHeight; y++)
+                {
+                    for (int x = 0; x < nWidth; x++)
+                    {
+                        int pixel = BitConverter.ToUInt16(imageData, (y * nWidth + x) * 2);
+                        thumbnail.SetPixel(x, y, Color.FromArgb((pixel >> 11) * 255 / 31, ((pixel >> 5) & 63) * 255 / 63, (pixel & 31) * 255 / 31));
+                    }
+                }
+                thumbnail.Save(strFilename, ImageFormat.Png);
+            }
+            Logger.WriteLogLine("GetVmThumbNail End");
+            return true;
         } // end GetVmThumbNail
 
 
@@ -725,6 +768,7 @@ namespace Hypvmng
                         objInParams = sysGlobals.m_virtualSystemSnapshotService.GetMethodParameters("CreateSnapshot");
                         objInParams["AffectedSystem"] = objVM.Path.Path;
                         objInParams["SnapshotType"] = nType;
+                        objInParams["SnapshotSettings"] = vsSnapshotSettings == null ? null : vsSnapshotSettings.GetText(TextFormat.WmiDtd20);
 
                         outParam = sysGlobals.m_virtualSystemSnapshotService.InvokeMethod("CreateSnapshot", objInParams, null);
                     }

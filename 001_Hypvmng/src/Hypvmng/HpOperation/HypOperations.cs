@@ -8,6 +8,7 @@ using System.Security.Principal;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.XPath;
 
 namespace Hypvmng
 {
@@ -133,6 +134,11 @@ namespace Hypvmng
                 ethSynthesticAdapter = GetDefaultSyntheticAdapter(NetWorkItems);
                 ethSynthesticAdapter["ElementName"] = strName;
                 ethSynthesticAdapter["VirtualSystemIdentifiers"] = new string[] { "{" + Guid.NewGuid() + "}" };
+                if (strAddressMAc.Length > 0)
+                {
+                    ethSynthesticAdapter["Address"] = strAddressMAc;
+                    ethSynthesticAdapter["StaticMacAddress"] = true;
+                }
 
                 changeParams = NetWorkItems.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                 changeParams["AffectedConfiguration"] = virtualMachineSettings.Path.Path;
@@ -206,11 +212,6 @@ namespace Hypvmng
                             changeParams = NetWorkItems.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                             changeParams["AffectedConfiguration"] = virtualMachineSettings.Path.Path;
                             changeParams["ResourceSettings"] = new string[] { newPort.GetText(TextFormat.WmiDtd20) };
-
-                            if (strAddressMAc.Length > 0)
-                            {
-                                changeParams["Address"] = strAddressMAc;
-                            }
                             setfinalResult = NetWorkItems.m_virtualSystemService.InvokeMethod("AddResourceSettings", changeParams, null);
                         }
                         uint ulTest = (uint)setfinalResult.Properties["ReturnValue"].Value;
@@ -261,7 +262,7 @@ namespace Hypvmng
 
             string strQuery = "Select * From Win32_Service Where name = '" + (svcName ?? "").Replace("\\", "\\\\").Replace("'", "\\'") + "'";
             ManagementObjectSearcher searcher =
-                new ManagementObjectSearcher(gbVars.m_CimV2Scope,
+                new ManagementObjectSearcher(gbVars.m_RootScope,
                 new ObjectQuery(strQuery));
             if (null == searcher)
             {
@@ -318,7 +319,7 @@ namespace Hypvmng
             {
                 ManagementBaseObject returnValue=null;
                 ManagementObjectSearcher searcher =
-                    new ManagementObjectSearcher(ServiceItems.m_CimV2Scope,
+                    new ManagementObjectSearcher(ServiceItems.m_RootScope,
                     new ObjectQuery(strQuery));
                 if (null == searcher)
                 {
@@ -409,7 +410,7 @@ namespace Hypvmng
             string strQuery = "Select * From Win32_Service Where name = '" + serviceName + "'";
             ManagementBaseObject returnValue=null;
             ManagementObjectSearcher searcher =
-                new ManagementObjectSearcher(ServiceItems.m_CimV2Scope,
+                new ManagementObjectSearcher(ServiceItems.m_RootScope,
                 new ObjectQuery(strQuery));
             if (null == searcher)
             {
@@ -833,6 +834,24 @@ namespace Hypvmng
                 return 14;
             }
 
+            ManagementObject virtualMachine = Utility.GetTargetComputer(inStrVmName,
+                NetWorkItems.m_MngScope, inStrIdGuid);
+            if (virtualMachine == null)
+            {
+                return 7;
+            }
+            ManagementObject kvpSettings = Utility.GetFirstObjectFromCollection(
+                Utility.GetVirtualMachineSettings(virtualMachine).GetRelated("Msvm_KvpExchangeComponentSettingData"), false);
+            foreach (string strItem in (string[])kvpSettings["HostExchangeItems"])
+            {
+                XPathNavigator nav = new XPathDocument(new StringReader(strItem)).CreateNavigator();
+                XPathNavigator name = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Name']/VALUE");
+                if (name != null && name.Value == strKey)
+                {
+                    XPathNavigator data = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Data']/VALUE");
+                    strValue = data == null ? "" : data.Value;
+                }
+            }
             return retVal;
         }
         /// <summary>

@@ -1098,17 +1098,17 @@ namespace Hypvmng
             string sysFam = "";
             Logger.WriteLogLine(string.Format("Loading XML for host compliance check: {0}", strCacheHostFile));
             theDocument.Load(strCacheHostFile);
-            if(theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem_host/host_name") != null)
+            if(theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem/Msvm_ComputerSystem_host/host_name") != null)
             {
-			    hostName = theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem_host/host_name").InnerText;
+			    hostName = theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem/Msvm_ComputerSystem_host/host_name").InnerText;
             }
-            if(theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem_host/host_model") != null)
+            if(theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem/Msvm_ComputerSystem_host/host_model") != null)
             {
-                model = theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem_host/host_model").InnerText;
+                model = theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem/Msvm_ComputerSystem_host/host_model").InnerText;
             }
-            if(theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem_host/host_sys_fam") != null)
+            if(theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem/Msvm_ComputerSystem_host/host_sys_fam") != null)
             {
-			    sysFam = theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem_host/host_sys_fam").InnerText;
+			    sysFam = theDocument.DocumentElement.SelectSingleNode("/Msvm_ComputerSystem/Msvm_ComputerSystem_host/host_sys_fam").InnerText;
             }
 
              if (string.Equals(hostName, strHostName, StringComparison.OrdinalIgnoreCase) == true &&

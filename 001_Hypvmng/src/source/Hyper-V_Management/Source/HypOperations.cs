@@ -695,7 +695,7 @@ EndofLine:
                 {
                     string strVirtualMachineSubType = (string)vmSettings["VirtualSystemSubType"];
                     string[] strcurBootOrder = (string[])vmSettings["BootSourceOrder"];
-                    string[] strnewBootOrder = new string[strcurBootOrder.Length];
+                    string[] strnewBootOrder = (string[])strcurBootOrder.Clone();
 
                     strnewBootOrder[0] = strcurBootOrder[1];
                     strnewBootOrder[1] = strcurBootOrder[0];

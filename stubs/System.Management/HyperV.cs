@@ -506,7 +506,7 @@ namespace System.Management
                     }
                 }
                 StringBuilder sb = new StringBuilder();
-                using (XmlWriter w = XmlWriter.Create(sb, new XmlWriterSettings { Indent = true }))
+                using (XmlWriter w = XmlWriter.Create(sb, new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true }))
                 {
                     w.WriteStartElement("DEFINITION");
                     foreach (Inst i in new[] { definition }.Concat(parts)) i.Write(w);

@@ -157,7 +157,7 @@ namespace System.Management
             settings["VirtualSystemIdentifier"] = guid;
             settings["VirtualSystemType"] = Realized;
             settings["ConfigurationDataRoot"] = root;
-            settings["ConfigurationFile"] = root + "\\Virtual Machines\\" + guid + ".vmcx";
+            settings["ConfigurationFile"] = "Virtual Machines\\" + guid + ".vmcx";
             settings["SnapshotDataRoot"] = root;
             settings["CreationTime"] = Timestamp();
             settings.Find("CreationTime").Type = "datetime";
@@ -381,7 +381,7 @@ namespace System.Management
                 int cut = Math.Max(parent.LastIndexOf('\\'), parent.LastIndexOf('/')) + 1;
                 string file = parent.Substring(cut);
                 string stem = file.Contains('.') ? file.Substring(0, file.LastIndexOf('.')) : file;
-                string child = parent.Substring(0, cut) + stem + "_" + tag + (file.EndsWith(".vhd", StringComparison.OrdinalIgnoreCase) ? ".avhd" : ".avhdx");
+                string child = parent.Substring(0, cut) + stem + "_" + tag + (file.EndsWith("vhd", StringComparison.OrdinalIgnoreCase) ? ".avhd" : ".avhdx");
                 if (File.Exists(parent))
                 {
                     Inst parentData = ReadDisk(parent);
@@ -412,7 +412,7 @@ namespace System.Management
             cp["CreationTime"] = time;
             cp.Find("CreationTime").Type = "datetime";
             cp["ElementName"] = vm.Str("ElementName") + " - (" + time.Substring(0, 14) + ")";
-            cp["ConfigurationFile"] = settings.Str("SnapshotDataRoot") + "\\Snapshots\\" + cpGuid + ".vmcx";
+            cp["ConfigurationFile"] = "Snapshots\\" + cpGuid + ".vmcx";
             cp["ConsistencyLevel"] = asked == null || asked["ConsistencyLevel"] == null ? (ushort)1 : Convert.ToUInt16(asked["ConsistencyLevel"]);
             c.Ns.Add(cp);
             c.Ns.Link("Msvm_SnapshotOfVirtualSystem", "Antecedent", vm, "Dependent", cp);

@@ -42,6 +42,8 @@ namespace Hypvmng.Tests
             Assert.Equal(2, HypOperations.VMGetMachineState("State01", guid, "", "", "", ""));
             Assert.Equal(0, HypOperations.VMChangeStateMachine("State01", guid, 32768, "", "", "", ""));
             Assert.Equal(32768, HypOperations.VMGetMachineState("", guid, "", "", "", ""));
+            Assert.Equal(0, HypOperations.VMChangeStateMachine("State01", guid, 32769, "", "", "", ""));
+            Assert.Equal(32769, HypOperations.VMGetMachineState("State01", guid, "", "", "", ""));
             Assert.Equal(0, HypOperations.VMChangeStateMachine("State01", "", 3, "", "", "", ""));
             Assert.Equal(3, HypOperations.VMGetMachineState("State01", guid, "", "", "", ""));
             Assert.Equal(11, HypOperations.VMChangeStateMachine("State01", guid, 32768, "", "", "", ""));

@@ -311,7 +311,6 @@ namespace System.Management
     internal sealed class IscsiServer
     {
         public string Address;
-        public uint Port;
         public List<KeyValuePair<string, uint[]>> Targets = new List<KeyValuePair<string, uint[]>>();
     }
 
@@ -604,7 +603,7 @@ namespace System.Management
             }
             foreach (XmlElement se in e.SelectNodes("ISCSISERVER"))
             {
-                IscsiServer s = new IscsiServer { Address = se.GetAttribute("ADDRESS"), Port = se.HasAttribute("PORT") ? uint.Parse(se.GetAttribute("PORT")) : 3260 };
+                IscsiServer s = new IscsiServer { Address = se.GetAttribute("ADDRESS") };
                 foreach (XmlElement te in se.SelectNodes("TARGET"))
                     s.Targets.Add(new KeyValuePair<string, uint[]>(te.GetAttribute("NODEADDRESS"),
                         te.GetAttribute("DISKS").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(uint.Parse).ToArray()));

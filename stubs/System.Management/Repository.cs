@@ -214,21 +214,17 @@ namespace System.Management
             return t == null ? "string" : TypeOfType(t);
         }
 
+        /// <summary>CIM types and the .NET types WMI maps them to; any other CIM type (string, datetime, reference) is a string.</summary>
+        static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "uint8", typeof(byte) }, { "sint8", typeof(sbyte) }, { "uint16", typeof(ushort) }, { "sint16", typeof(short) },
+            { "uint32", typeof(uint) }, { "sint32", typeof(int) }, { "uint64", typeof(ulong) }, { "sint64", typeof(long) },
+            { "real32", typeof(float) }, { "real64", typeof(double) }, { "boolean", typeof(bool) }, { "object", typeof(Inst) }
+        };
+
         static string TypeOfType(Type t)
         {
-            if (t == typeof(byte)) return "uint8";
-            if (t == typeof(sbyte)) return "sint8";
-            if (t == typeof(ushort)) return "uint16";
-            if (t == typeof(short)) return "sint16";
-            if (t == typeof(uint)) return "uint32";
-            if (t == typeof(int)) return "sint32";
-            if (t == typeof(ulong)) return "uint64";
-            if (t == typeof(long)) return "sint64";
-            if (t == typeof(bool)) return "boolean";
-            if (t == typeof(float)) return "real32";
-            if (t == typeof(double)) return "real64";
-            if (t == typeof(Inst)) return "object";
-            return "string";
+            return Types.Where(p => p.Value == t).Select(p => p.Key).FirstOrDefault() ?? "string";
         }
 
         public static string Text(object v)
@@ -245,22 +241,10 @@ namespace System.Management
 
         public static object FromText(string s, string type)
         {
-            switch ((type ?? "string").ToLowerInvariant())
-            {
-                case "uint8": return byte.Parse(s, Inv);
-                case "sint8": return sbyte.Parse(s, Inv);
-                case "uint16": return ushort.Parse(s, Inv);
-                case "sint16": return short.Parse(s, Inv);
-                case "uint32": return uint.Parse(s, Inv);
-                case "sint32": return int.Parse(s, Inv);
-                case "uint64": return ulong.Parse(s, Inv);
-                case "sint64": return long.Parse(s, Inv);
-                case "real32": return float.Parse(s, Inv);
-                case "real64": return double.Parse(s, Inv);
-                case "boolean": return string.Equals(s.Trim(), "true", StringComparison.OrdinalIgnoreCase);
-                case "object": return Inst.Parse(s);
-                default: return s;
-            }
+            Type t = ElementType(type);
+            if (t == typeof(bool)) return string.Equals(s.Trim(), "true", StringComparison.OrdinalIgnoreCase);
+            if (t == typeof(Inst)) return Inst.Parse(s);
+            return System.Convert.ChangeType(s, t, Inv);
         }
 
         public static object FromTexts(List<string> texts, string type)
@@ -273,22 +257,8 @@ namespace System.Management
 
         static Type ElementType(string type)
         {
-            switch ((type ?? "string").ToLowerInvariant())
-            {
-                case "uint8": return typeof(byte);
-                case "sint8": return typeof(sbyte);
-                case "uint16": return typeof(ushort);
-                case "sint16": return typeof(short);
-                case "uint32": return typeof(uint);
-                case "sint32": return typeof(int);
-                case "uint64": return typeof(ulong);
-                case "sint64": return typeof(long);
-                case "real32": return typeof(float);
-                case "real64": return typeof(double);
-                case "boolean": return typeof(bool);
-                case "object": return typeof(Inst);
-                default: return typeof(string);
-            }
+            Type t;
+            return Types.TryGetValue(type ?? "string", out t) ? t : typeof(string);
         }
 
         /// <summary>Converts a value to a CIM type (scalar or array).</summary>

@@ -371,7 +371,7 @@ namespace System.Management
             if (boot != null) to["BootSourceOrder"] = boot.Select(b => paths.ContainsKey(b) ? paths[b] : b).ToArray();
         }
 
-        /// <summary>Moves each of the VM's disks onto a new differencing disk whose parent is the given disk.</summary>
+        /// <summary>Moves each of the VM's disks onto a new differencing disk, named <base disk>_<tag> as Hyper-V names them, whose parent is the given disk.</summary>
         static void NewDifferencingDisks(Inst settings, string tag, Func<Inst, string> parentOf)
         {
             foreach (Inst storage in Parts(settings).Where(p => p.IsA("Msvm_StorageAllocationSettingData")))
@@ -381,6 +381,7 @@ namespace System.Management
                 int cut = Math.Max(parent.LastIndexOf('\\'), parent.LastIndexOf('/')) + 1;
                 string file = parent.Substring(cut);
                 string stem = file.Contains('.') ? file.Substring(0, file.LastIndexOf('.')) : file;
+                stem = System.Text.RegularExpressions.Regex.Replace(stem, "_[0-9A-F-]{36}$", "");
                 string child = parent.Substring(0, cut) + stem + "_" + tag + (file.EndsWith("vhd", StringComparison.OrdinalIgnoreCase) ? ".avhd" : ".avhdx");
                 if (File.Exists(parent))
                 {

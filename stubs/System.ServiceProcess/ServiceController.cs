@@ -21,6 +21,7 @@ namespace System.ServiceProcess
 
         public ServiceController(string name)
         {
+            if (string.IsNullOrEmpty(name)) throw new ArgumentException("The service name is empty.", "name");
             this.name = name;
         }
 

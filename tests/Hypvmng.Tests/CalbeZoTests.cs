@@ -77,6 +77,7 @@ namespace Hypvmng.Tests
                 Assert.True(File.Exists(Path.Combine(export, "Virtual Machines", guid + ".vmcx")));
                 Assert.Equal(0, ops.VmGetDeleteCheckpoint(name, id, cp, empty, empty, empty, empty));
                 Assert.Equal(15, ops.VmGetDeleteCheckpoint(name, id, cp, empty, empty, empty, empty));
+                Assert.Equal(15, ops.VmExportVmBackupCheckpoint(name, id, cp, reference, dir, empty, empty, empty, empty));
             }
         }
 

@@ -47,6 +47,9 @@ namespace Hypvmng.Tests
             ManagementBaseObject second = checkpoints.Single(s => (string)s["InstanceID"] == "Microsoft:" + recovery);
             Assert.Equal("Microsoft:Hyper-V:Snapshot:Recovery", second["VirtualSystemType"]);
             Assert.Equal((ushort)1, second["ConsistencyLevel"]);
+            // each differencing disk is named after the base disk, so the 7th and 8th checkpoints still fit a file name
+            for (int n = 3; n <= 8; n++)
+                Checkpoint("Cp01", guid, "Checkpoint " + n, 2);
             Assert.Equal(7, HypOperations.VmCreateCheckpoint("NoSuchVm", "", "", 2, "", "", "", "", out id, out disks));
         }
 

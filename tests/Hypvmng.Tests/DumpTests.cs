@@ -12,13 +12,13 @@ namespace Hypvmng.Tests
     {
         const string Root = @"C:\VMs\Rezoom01";
 
-        /// <summary>A generation 1 VM with disks on IDE 0 and SCSI 0 and two checkpoints, dumped from the local host.</summary>
+        /// <summary>A generation 1 VM with disks on IDE 0 and SCSI 0 unit 12 and two checkpoints, dumped from the local host.</summary>
         static string DumpedVm(out string dir, out string first, out string second)
         {
             string guid;
             Assert.Equal(0, HypOperations.VmCreateMachine("Rezoom01", 1024, 1, out guid, 1, 1, "", "", "", "", "", Root, false));
             Assert.Equal(0, HypOperations.AddVirtualDisk("Rezoom01", guid, -1, Root + @"\boot.vhd", "IDE 0", 0, "", "", "", ""));
-            Assert.Equal(0, HypOperations.AddVirtualDisk("Rezoom01", guid, -1, Root + @"\data.vhdx", "SCSI 0", 1, "", "", "", ""));
+            Assert.Equal(0, HypOperations.AddVirtualDisk("Rezoom01", guid, -1, Root + @"\data.vhdx", "SCSI 0", 12, "", "", "", ""));
             List<string> disks;
             Assert.Equal(0, HypOperations.VmCreateCheckpoint("Rezoom01", guid, "First", 2, "", "", "", "", out first, out disks));
             Assert.Equal(0, HypOperations.VmCreateCheckpoint("Rezoom01", guid, "Second", 2, "", "", "", "", out second, out disks));
@@ -54,16 +54,17 @@ namespace Hypvmng.Tests
             Assert.Equal(Root + @"\Virtual Machines\" + guid + ".vmcx", info.strVmConfigFile);
             Assert.True(info.isIDEPresent);
             Assert.Equal(1, info.nSCSIPresent);
-            // each checkpoint moves the VM onto a new differencing disk: boot.vhd <- boot_First.avhd <- boot_First_Second.avhd
-            Assert.Equal(new[] { Root + @"\boot_" + first + "_" + second + ".avhd", Root + @"\data_" + first + "_" + second + ".avhdx" }, Files(info.lstVirtualDisk));
+            // each checkpoint moves the VM onto a new differencing disk named after the base disk: boot.vhd <- boot_First.avhd <- boot_Second.avhd
+            Assert.Equal(new[] { Root + @"\boot_" + second + ".avhd", Root + @"\data_" + second + ".avhdx" }, Files(info.lstVirtualDisk));
             Assert.Equal(new[] { 0, 2 }, info.lstVirtualDisk.Select(d => d.nControllerType));
-            Assert.Equal(new[] { 0, 1 }, info.lstVirtualDisk.Select(d => d.nUnitNum));
+            Assert.Equal(new[] { 0, 12 }, info.lstVirtualDisk.Select(d => d.nUnitNum));
             Assert.Equal(new[] { "First", "Second" }, info.lstVirtualSnapshots.Select(s => s.strSSname).OrderBy(n => n));
             RezoomVmSnapshotInfo last = info.lstVirtualSnapshots.Single(s => s.strSSname == "Second");
             Assert.Equal(second, last.strSSGUID);
             Assert.Equal(first, last.strSSParentGUID);
             Assert.Equal(Root + @"\Snapshots\" + second + ".vmcx", last.strSSConfigFile);
             Assert.Equal(new[] { 0, 2 }, last.lstVirtualDisk.Select(d => d.nControllerType));
+            Assert.Equal(new[] { 0, 12 }, last.lstVirtualDisk.Select(d => d.nUnitNum));
         }
 
         [Fact]
@@ -78,7 +79,7 @@ namespace Hypvmng.Tests
             Assert.Equal(Root + @"\Virtual Machines\" + guid + ".vmcx", all[0].strFileName);
             Assert.True(all[0].isConfigFile);
             Assert.Equal(guid + @"\" + guid + ".bin", all[1].strFileName.Substring(Root.Length + 18));
-            Assert.Contains(boot + "_" + first + "_" + second + ".avhd", Files(all));
+            Assert.Contains(boot + "_" + second + ".avhd", Files(all));
             Assert.Contains(Root + @"\Snapshots\" + first + ".vmcx", Files(all));
             Assert.Contains(boot + ".vhd", Files(all));
 
@@ -89,7 +90,7 @@ namespace Hypvmng.Tests
 
             var current = new List<RezoomDiskInfo>();
             Assert.Equal(0, RezoomOperations.GetListRezoomFilesStc(dir, guid, "Current Point", ref current));
-            Assert.Equal(new[] { boot + "_" + first + "_" + second + ".avhd", data + "_" + first + "_" + second + ".avhdx", boot + "_" + first + ".avhd",
+            Assert.Equal(new[] { boot + "_" + second + ".avhd", data + "_" + second + ".avhdx", boot + "_" + first + ".avhd",
                 data + "_" + first + ".avhdx", boot + ".vhd", data + ".vhdx" }, Files(current));
             Assert.Equal(2, current.Count(f => f.isTarget));
         }
@@ -116,6 +117,9 @@ namespace Hypvmng.Tests
             errors.Clear();
             Assert.False(rezoom.IsVmRezoomable(dir, guid, new Dictionary<string, string> { { "D:", restore } }, ref errors));
             Assert.Equal(610, Assert.Single(errors).errorCode);
+            errors.Clear();
+            Assert.False(rezoom.IsVmRezoomable(dir, Guid.NewGuid().ToString().ToUpperInvariant(), maps, ref errors));
+            Assert.Equal(600, Assert.Single(errors).errorCode);
         }
 
         [Fact]

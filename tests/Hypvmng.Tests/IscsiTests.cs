@@ -61,6 +61,7 @@ namespace Hypvmng.Tests
             Assert.Equal(0u, rezoom.SetServiceStatus("SbyAipService", 1));
             Assert.Equal((uint)ServiceControllerStatus.Stopped, rezoom.GetServiceStatus("SbyAipService"));
             Assert.Equal(0u, rezoom.GetServiceStatus("NoSuchService"));
+            Assert.Equal(1u, rezoom.SetServiceStatus("", 0));
         }
 
         [Fact]

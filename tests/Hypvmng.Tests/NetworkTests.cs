@@ -37,6 +37,7 @@ namespace Hypvmng.Tests
             var guests = new List<VmGuestInfo>();
             HypOperations.VmGetGuestMachinesStc("", "", "", "", ref guests);
             Assert.Contains("00155DAABB01", guests.Single(g => g.strGuestUUID == guid).lstMacAddress);
+            Assert.Equal(7, HypOperations.AddNetworkAdapter("NoSuchVm", "", "", "", "", "", "External Switch", ""));
         }
 
         [Fact]

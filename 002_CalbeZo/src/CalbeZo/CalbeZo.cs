@@ -157,9 +157,8 @@ public class IBOperations
       String sReferenceID = new String( chReferenceID );
       String sExportDestination = new String( chExportDestination );
       
-      HypOperations.VmExportVmBackupCheckpoint( sVmName, sVmIdGuid, sCheckUUID, sReferenceID, sExportDestination, sTargetMachine, sTargetDomain, sUsername, sPassword );
+      return HypOperations.VmExportVmBackupCheckpoint( sVmName, sVmIdGuid, sCheckUUID, sReferenceID, sExportDestination, sTargetMachine, sTargetDomain, sUsername, sPassword );
       
-       return 0;
     }    
 
     unsafe public int VmGetDeleteCheckpoint(char* chVmName, char* chVmIdGuid, char* chCheckpointUUID, char* chTargetMachine, char* chTargetDomain, char* chUsername, char* chPassword)

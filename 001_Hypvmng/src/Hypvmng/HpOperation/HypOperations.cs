@@ -88,7 +88,7 @@ namespace Hypvmng
             targetComputer = Utility.GetTargetComputer(strVmName, NetWorkItems.m_MngScope, strIdGuid);
             if (targetComputer == null)
             {
-                nReturn = 7;
+                return 7;
             }
 
             virtualMachineSettings = Utility.GetVirtualMachineSettings(targetComputer);

@@ -358,7 +358,7 @@ namespace Hypvmng
                                     if (instanceId.Substring(0, 83) == strTarget.Substring(0, 83))
                                     {
                                         rzmInfo.nControllerType = nControler;
-                                        rzmInfo.nUnitNum = Int32.Parse(instanceId.Substring(86, 1));
+                                        rzmInfo.nUnitNum = Int32.Parse(instanceId.Substring(86, 2).TrimEnd('\\'));
 
                                         lstDisks.Add(rzmInfo);
 
@@ -381,7 +381,7 @@ namespace Hypvmng
                                                 item.nSCSIPresent = nPara + 1;
                                             }
                                             rzmInfo.nControllerType = 2 + nPara;
-                                            rzmInfo.nUnitNum = Int32.Parse(instanceId.Substring(86, 1));
+                                            rzmInfo.nUnitNum = Int32.Parse(instanceId.Substring(86, 2).TrimEnd('\\'));
                                             lstDisks.Add(rzmInfo);
                                             Logger.WriteLogLine(string.Format("SS {0} - ADDING DISK(PARAMS {1} - {2} - {3})", i, rzmInfo.nControllerType, rzmInfo.nUnitNum, rzmInfo.isTarget));
                                         }
@@ -813,6 +813,7 @@ namespace Hypvmng
                 rzmErr.errorStr = strXmlFiledumpPath;
                 lstRezoomErrors.Add(rzmErr);
                 isRezoomable = false;
+                return isRezoomable;
             }
 
             //Test the config file exists

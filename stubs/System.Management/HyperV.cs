@@ -371,7 +371,7 @@ namespace System.Management
             if (boot != null) to["BootSourceOrder"] = boot.Select(b => paths.ContainsKey(b) ? paths[b] : b).ToArray();
         }
 
-        /// <summary>Moves each of the VM's disks onto a new differencing disk, named <base disk>_<tag> as Hyper-V names them, whose parent is the given disk.</summary>
+        /// <summary>Moves each of the VM's disks onto a new differencing disk, named after the base disk and the tag as Hyper-V names them, whose parent is the given disk.</summary>
         static void NewDifferencingDisks(Inst settings, string tag, Func<Inst, string> parentOf)
         {
             foreach (Inst storage in Parts(settings).Where(p => p.IsA("Msvm_StorageAllocationSettingData")))

@@ -100,7 +100,7 @@ namespace System.Management
         static Inst Setting(string cls, string id, string name, ushort type, string subType)
         {
             Inst i = new Inst(cls);
-            i.Props.Add(new Prop { Name = "InstanceID", Type = "string", Key = true, Value = id });
+            i.AddKey("InstanceID", id);
             i["ElementName"] = name;
             i["ResourceType"] = type;
             i["ResourceSubType"] = subType;
@@ -139,8 +139,8 @@ namespace System.Management
             string guid = NewGuid();
             string name = given.Str("ElementName");
             Inst vm = new Inst("Msvm_ComputerSystem");
-            vm.Props.Add(new Prop { Name = "CreationClassName", Type = "string", Key = true, Value = "Msvm_ComputerSystem" });
-            vm.Props.Add(new Prop { Name = "Name", Type = "string", Key = true, Value = guid });
+            vm.AddKey("CreationClassName", "Msvm_ComputerSystem");
+            vm.AddKey("Name", guid);
             vm["ElementName"] = name;
             vm["Description"] = "Microsoft Virtual Machine";
             vm["EnabledState"] = (ushort)3;
@@ -203,15 +203,15 @@ namespace System.Management
             Ns ns = vm.Ns;
             string guid = vm.Str("Name");
             Inst kvp = new Inst("Msvm_KvpExchangeComponent");
-            kvp.Props.Add(new Prop { Name = "CreationClassName", Type = "string", Key = true, Value = "Msvm_KvpExchangeComponent" });
-            kvp.Props.Add(new Prop { Name = "DeviceID", Type = "string", Key = true, Value = "Microsoft:" + guid + "\\KvpExchange" });
-            kvp.Props.Add(new Prop { Name = "SystemName", Type = "string", Key = true, Value = guid });
+            kvp.AddKey("CreationClassName", "Msvm_KvpExchangeComponent");
+            kvp.AddKey("DeviceID", "Microsoft:" + guid + "\\KvpExchange");
+            kvp.AddKey("SystemName", guid);
             kvp["GuestIntrinsicExchangeItems"] = new string[0];
             kvp["GuestExchangeItems"] = new string[0];
             ns.Add(kvp);
             ns.Link("Msvm_SystemDevice", "GroupComponent", vm, "PartComponent", kvp);
             Inst export = new Inst("Msvm_VirtualSystemExportSettingData");
-            export.Props.Add(new Prop { Name = "InstanceID", Type = "string", Key = true, Value = "Microsoft:" + guid + "\\Export" });
+            export.AddKey("InstanceID", "Microsoft:" + guid + "\\Export");
             export["CopySnapshotConfiguration"] = (byte)0;
             export["CopyVmRuntimeInformation"] = true;
             export["CopyVmStorage"] = false;
@@ -458,7 +458,7 @@ namespace System.Management
             Inst vm = VmOf(cp);
             List<string> disks = Parts(cp).Where(p => p.IsA("Msvm_StorageAllocationSettingData")).Select(p => ((string[])p["HostResource"])[0]).ToList();
             Inst point = new Inst("Msvm_VirtualSystemReferencePoint");
-            point.Props.Add(new Prop { Name = "InstanceID", Type = "string", Key = true, Value = "Microsoft:" + NewGuid() });
+            point.AddKey("InstanceID", "Microsoft:" + NewGuid());
             point["ElementName"] = cp["ElementName"];
             point["VirtualSystemIdentifier"] = vm.Str("Name");
             point["ReferencePointType"] = (ushort)1;
@@ -530,8 +530,8 @@ namespace System.Management
             bool newId = c["GenerateNewSystemIdentifier"] is bool && (bool)c["GenerateNewSystemIdentifier"];
             string guid = newId ? NewGuid() : oldGuid;
             Inst planned = new Inst("Msvm_PlannedComputerSystem");
-            planned.Props.Add(new Prop { Name = "CreationClassName", Type = "string", Key = true, Value = "Msvm_PlannedComputerSystem" });
-            planned.Props.Add(new Prop { Name = "Name", Type = "string", Key = true, Value = guid });
+            planned.AddKey("CreationClassName", "Msvm_PlannedComputerSystem");
+            planned.AddKey("Name", guid);
             planned["ElementName"] = settings["ElementName"];
             planned["Description"] = "Microsoft Virtual Machine";
             planned["EnabledState"] = (ushort)3;

@@ -37,6 +37,12 @@ namespace System.Management
 
         public Inst(string className) { ClassName = className; }
 
+        /// <summary>Adds a string key property.</summary>
+        public void AddKey(string name, string value)
+        {
+            Props.Add(new Prop { Name = name, Type = "string", Key = true, Value = value });
+        }
+
         public Prop Find(string name)
         {
             foreach (Prop p in Props)

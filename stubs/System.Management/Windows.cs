@@ -34,7 +34,7 @@ namespace System.Management
         {
             if (c.Ns.OfClass("Win32_Share").Any(s => string.Equals(s.Str("Name"), c.Str("Name"), StringComparison.OrdinalIgnoreCase))) return 22;
             Inst share = new Inst("Win32_Share");
-            share.Props.Add(new Prop { Name = "Name", Type = "string", Key = true, Value = c.Str("Name") });
+            share.AddKey("Name", c.Str("Name"));
             share["Path"] = c.Str("Path");
             share["Description"] = c.Str("Description");
             share["Type"] = Convert.ToUInt32(c["Type"] ?? 0u);
@@ -46,7 +46,7 @@ namespace System.Management
         static uint ProcessCreate(Call c)
         {
             Inst process = new Inst("Win32_Process");
-            process.Props.Add(new Prop { Name = "Handle", Type = "string", Key = true, Value = (++lastProcessId).ToString() });
+            process.AddKey("Handle", (++lastProcessId).ToString());
             process["ProcessId"] = lastProcessId;
             process["CommandLine"] = c.Str("CommandLine");
             process["Name"] = (c.Str("CommandLine") ?? "").Split(' ')[0];
@@ -86,7 +86,7 @@ namespace System.Management
             if (portal == null)
             {
                 portal = new Inst("MSFT_iSCSITargetPortal");
-                portal.Props.Add(new Prop { Name = "TargetPortalAddress", Type = "string", Key = true, Value = address });
+                portal.AddKey("TargetPortalAddress", address);
                 portal["TargetPortalPortNumber"] = Convert.ToUInt16(c["TargetPortalPortNumber"] ?? 3260);
                 portal["InitiatorInstanceName"] = c.Str("InitiatorInstanceName") ?? "";
                 portal["InitiatorPortalAddress"] = "";
@@ -106,7 +106,7 @@ namespace System.Management
             foreach (KeyValuePair<string, uint[]> t in server.Targets.Where(t => !known.Any(k => k.Str("NodeAddress") == t.Key)))
             {
                 Inst target = new Inst("MSFT_iSCSITarget");
-                target.Props.Add(new Prop { Name = "NodeAddress", Type = "string", Key = true, Value = t.Key });
+                target.AddKey("NodeAddress", t.Key);
                 target["IsConnected"] = false;
                 target["TargetPortalAddress"] = server.Address;
                 ns.Add(target);
@@ -123,7 +123,7 @@ namespace System.Management
             target["IsConnected"] = true;
             Ns wmi = c.Ns.Host.Namespace("root\\WMI");
             Inst session = new Inst("MSIscsiInitiator_SessionClass");
-            session.Props.Add(new Prop { Name = "SessionId", Type = "string", Key = true, Value = NewGuid() });
+            session.AddKey("SessionId", NewGuid());
             session["TargetName"] = target.Str("NodeAddress");
             session["InitiatorName"] = "iqn.1991-05.com.microsoft:" + c.Ns.Host.Name.ToLowerInvariant();
             session["Devices"] = disks.Select(n =>
@@ -137,7 +137,7 @@ namespace System.Management
             foreach (uint n in disks)
             {
                 Inst disk = new Inst("MSFT_Disk");
-                disk.Props.Add(new Prop { Name = "ObjectId", Type = "string", Key = true, Value = "{1}\\\\" + c.Ns.Host.Name + "\\iSCSI\\" + target.Str("NodeAddress") + "\\" + n });
+                disk.AddKey("ObjectId", "{1}\\\\" + c.Ns.Host.Name + "\\iSCSI\\" + target.Str("NodeAddress") + "\\" + n);
                 disk["Number"] = n;
                 disk["FriendlyName"] = "iSCSI disk " + n;
                 disk["IsOffline"] = true;

@@ -94,6 +94,7 @@ namespace Hypvmng
                             if (!Utility.JobCompleted(outParams, gv.m_MngScope))
                             {
                                 System.Console.WriteLine("Failed to delete checkpoint");
+                                iRetVal = ErrorCodes.ErrorGeneralException;
                             }//end if (!Utility.JobCompleted(...
                         }
                         else if ((uint)outParams["ReturnValue"] == 0)
@@ -103,6 +104,7 @@ namespace Hypvmng
                         else
                         {
                             System.Console.WriteLine("delete virtual checkpoint snapshot failed with error {0}", outParams["ReturnValue"]);
+                            iRetVal = ErrorCodes.ErrorGeneralException;
                         }
                     }
                 }
@@ -255,7 +257,7 @@ namespace Hypvmng
                         // skip broken VM
                         if (mGuestInfo.strGuestUUID.Length >= 36)
                         {
-                            iRetVal = GetVmInformationExt(ref mGuestInfo, targetComputer);
+                            iRetVal = Math.Max(iRetVal, GetVmInformationExt(ref mGuestInfo, targetComputer));
 
                             Logger.WriteLogLine("strCpuLimit:" + mGuestInfo.strCpuLimit);
                             Logger.WriteLogLine("strCpuReservation:" + mGuestInfo.strCpuReservation);
@@ -475,8 +477,9 @@ namespace Hypvmng
                                     lstDiskInfo.Add(mDiskInfo);
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                Logger.WriteLogLine(ex.ToString());
                             }
                         }
                     }
@@ -768,6 +771,7 @@ namespace Hypvmng
                         mCheckPointDataF.strCheckpointDate = lstCheckPointData2[k2].strCheckpointDate;
                         mCheckPointDataF.strCheckpointName = lstCheckPointData2[k2].strCheckpointName + "--NJCURRENTNJ-";
                         lstCheckPointData2.RemoveAt(k2);
+                        k2--;
                     }
 
                 }

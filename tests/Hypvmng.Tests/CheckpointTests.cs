@@ -92,6 +92,9 @@ namespace Hypvmng.Tests
             Assert.NotEqual(disk, current);
             Assert.True(File.Exists(current));
             Assert.Equal(15, HypOperations.VmApplyCheckpoint("Cp03", guid, "00000000-0000-0000-0000-000000000000", "", "", "", ""));
+            // a running VM can't be taken back: the refused apply is reported
+            Assert.Equal(0, HypOperations.VMChangeStateMachine("Cp03", guid, 2, "", "", "", ""));
+            Assert.Equal(ErrorCodes.ErrorGeneralException, HypOperations.VmApplyCheckpoint("Cp03", guid, id, "", "", "", ""));
         }
 
         [Fact]
@@ -142,6 +145,9 @@ namespace Hypvmng.Tests
             HypOperations.VmGetGuestMachinesStc("", "", "", "", ref guests);
             Assert.Equal("Cp05", guests.Single(g => g.strGuestUUID == guid).strGuestName);
             Assert.EndsWith(exported, ((string[])Wmi.Parts(guid, "Msvm_StorageAllocationSettingData").Single()["HostResource"])[0]);
+            // a definition that is missing, or whose VM exists already, is not imported
+            Assert.Equal(18, HypOperations.StcImportFromXml("", "", "", "", definition + ".none", folder));
+            Assert.Equal(18, HypOperations.StcImportFromXml("", "", "", "", definition, folder));
         }
     }
 }

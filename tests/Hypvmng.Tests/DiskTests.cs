@@ -53,6 +53,14 @@ namespace Hypvmng.Tests
             Assert.Equal(folder + "\\base.vhdx", child["ParentPath"]);
             Assert.Equal((4 * Size).ToString(), child["MaxInternalSize"]);
             Assert.False(File.Exists(folder + "\\base.avhdx"));
+            // the .avhdx that a checkpoint made carries no sector or block sizes
+            string guid = Wmi.NewVm("Diff01");
+            Assert.Equal(0, HypOperations.AddVirtualDisk("Diff01", guid, -1, NewDisk(folder, "vm.vhdx", 3, 3), "SCSI 0", 0, "", "", "", ""));
+            string id;
+            System.Collections.Generic.List<string> disks;
+            Assert.Equal(0, HypOperations.VmCreateCheckpoint("Diff01", guid, "", 2, "", "", "", "", out id, out disks));
+            Assert.Equal(0, HypOperations.CreateVirtualDisk("restore.vhdx", folder, Assert.Single(disks), 4, 3, 0, "", "", "", ""));
+            Assert.Equal(folder + "\\vm_" + id + ".vhdx", DiskData(folder + "\\restore.vhdx")["ParentPath"]);
 
             Assert.Equal(12, HypOperations.CreateVirtualDisk("orphan.vhdx", folder, "", 4, 3, Size, "", "", "", ""));
         }

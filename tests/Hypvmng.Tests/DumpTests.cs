@@ -65,6 +65,7 @@ namespace Hypvmng.Tests
             Assert.Equal(Root + @"\Snapshots\" + second + ".vmcx", last.strSSConfigFile);
             Assert.Equal(new[] { 0, 2 }, last.lstVirtualDisk.Select(d => d.nControllerType));
             Assert.Equal(new[] { 0, 12 }, last.lstVirtualDisk.Select(d => d.nUnitNum));
+            Assert.Equal(ErrorCodes.ErrorGeneralException, RezoomOperations.DumpAllVirtualMachinesStc("", "", "", "", dir + "missing/"));
         }
 
         [Fact]
@@ -151,12 +152,15 @@ namespace Hypvmng.Tests
                 Assert.True(File.Exists(dir + "8F1E2D3C-4B5A-4697-8899-AABBCCDDEEFF.xml"));
                 Assert.True(File.Exists(@"C:\ClusterStorage\Volume1\Windows\Temp\NJ\rzm_cache\8F1E2D3C-4B5A-4697-8899-AABBCCDDEEFF.xml"));
 
-                // the cache folders DeleteAllTempCacheFiles names
-                Directory.CreateDirectory(@"C:\ClusterStorage\Volume2\Windows");
+                // the cache folders DeleteAllTempCacheFiles names; the rest of a shared volume's Windows folder stays
+                Directory.CreateDirectory(@"C:\ClusterStorage\Volume2\Windows\Temp\NJ\rzm_cache");
+                File.WriteAllText(@"C:\ClusterStorage\Volume2\Windows\kept.txt", "");
                 Directory.CreateDirectory(@"c:\windows\temp\NJ\rzm_cache");
                 File.WriteAllText(Path.Combine(@"c:\windows\temp\NJ\rzm_cache", "cached.xml"), "");
                 HypOperations.DeleteAllTempCacheFiles();
-                Assert.False(Directory.Exists(@"C:\ClusterStorage\Volume2\Windows"));
+                Assert.False(Directory.Exists(@"C:\ClusterStorage\Volume1\Windows\Temp\NJ\rzm_cache"));
+                Assert.False(Directory.Exists(@"C:\ClusterStorage\Volume2\Windows\Temp\NJ\rzm_cache"));
+                Assert.True(File.Exists(@"C:\ClusterStorage\Volume2\Windows\kept.txt"));
                 Assert.Empty(Directory.GetFiles(@"c:\windows\temp\NJ\rzm_cache"));
             }
             finally

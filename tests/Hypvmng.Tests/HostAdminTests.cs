@@ -27,6 +27,10 @@ namespace Hypvmng.Tests
             HypOperations.GetNetworkShares("", "", "", "", out shares);
             Assert.DoesNotContain("Backup01-[" + folder + "]", shares);
             Assert.Equal(-555, HypOperations.SetNetworkShare(false, true, "", "Backup01", 0, null, "", "", "", "", "", ""));
+            // a host that refuses the login gets no share, and neither does the local one
+            Assert.Equal(4, HypOperations.SetNetworkShare(true, true, folder, "Backup02", 0, null, "", "", TestHosts.ClusterNode, "", TestHosts.ClusterUser, "wrong"));
+            HypOperations.GetNetworkShares("", "", "", "", out shares);
+            Assert.DoesNotContain("Backup02-[" + folder + "]", shares);
         }
 
         [Fact]

@@ -62,6 +62,7 @@ namespace Hypvmng.Tests
             Assert.Equal((uint)ServiceControllerStatus.Stopped, rezoom.GetServiceStatus("SbyAipService"));
             Assert.Equal(0u, rezoom.GetServiceStatus("NoSuchService"));
             Assert.Equal(1u, rezoom.SetServiceStatus("", 0));
+            Assert.Equal(1u, rezoom.SetServiceStatus("NoSuchService", 0));
         }
 
         [Fact]
@@ -92,6 +93,12 @@ namespace Hypvmng.Tests
             Assert.Equal(0, RezoomOperations.RemoveISCSITargetStc("Target50"));
             Assert.Null(Registry.LocalMachine.OpenSubKey(Key + @"\Target50"));
             List<uint> disks;
+            new MsiSCSIInitiator().ConnectToTarget(out disks, false, "", "", "", "", "127.0.0.1", Target, 3260);
+
+            // without the service's ISCSI key nothing is registered, and the mount goes on
+            Registry.LocalMachine.DeleteSubKeyTree(Key);
+            Assert.Equal(0, RezoomOperations.MountImageISCSIStc(@"D:\Images\img01.nbd", "secret", "backup", "netsecret", "target50", out drives));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(Key));
             new MsiSCSIInitiator().ConnectToTarget(out disks, false, "", "", "", "", "127.0.0.1", Target, 3260);
         }
 

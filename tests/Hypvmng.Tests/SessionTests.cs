@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Hypvmng;
+using ISCSI;
 using Xunit;
 
 namespace Hypvmng.Tests
@@ -36,6 +37,8 @@ namespace Hypvmng.Tests
                 Assert.Null(SessionManager.FindSession("HVLOCKED"));
                 GlobalVars gv = new GlobalVars();
                 Assert.Equal(4, HypOperations.GetManageObjectAndScope("HVLOCKED", "", "clusteradmin", "wrong", ref gv));
+                gv = new GlobalVars();
+                Assert.Equal(4, MsiSCSIInitiator.GetManageObjectAndScope("HVLOCKED", "", "clusteradmin", "wrong", ref gv));
             });
             List<string> switches;
             Assert.Equal(14, HypOperations.GetEthernetSwitchList(out switches, "NOSUCHHOST", "", "user", "password"));
@@ -73,6 +76,14 @@ namespace Hypvmng.Tests
             Assert.Equal(2, wmi);
             Assert.Contains("External Switch", switches);
             Assert.Equal(new[] { "C:(107374182400)", "D:(536870912000)" }, volumes);
+
+            // volumes without a file system are still listed
+            TestHosts.WithCopy("HVHOST01.xml", "HVHOST01", "HVVOLUMES", () =>
+            {
+                HypOperations.GetSystemInformation("HVVOLUMES", "", "administrator", "Host01-Secret", out name, out model, out manufacturer, out domain,
+                    out family, out memory, out cpus, out hypervisor, out wmi, out version, out switches, out volumes);
+                Assert.Equal(new[] { "C:(107374182400)", "D:(536870912000)" }, volumes);
+            }, text => text.Replace("<PROPERTY NAME=\"FileSystem\" TYPE=\"string\"><VALUE>NTFS</VALUE></PROPERTY>", ""));
         }
 
         [Fact]
@@ -130,6 +141,12 @@ namespace Hypvmng.Tests
             Assert.True(d.Enabled);
             Assert.Equal(new[] { "vhdx", "avhdx" }, d.ExcludeFileType);
             Assert.Equal(new[] { @"D:\VMs\Live" }, d.ExcludeFolder);
+
+            TestHosts.WithCopy("HVHOST01.xml", "HVHOST01", "HVDEDUP", () =>
+            {
+                Assert.Equal(0, HypOperations.GetDedpExcludeFiles(out volumes));
+                Assert.Empty(Assert.Single(volumes).ExcludeFileType);
+            }, text => text.Replace("<VALUE.ARRAY><VALUE>vhdx</VALUE><VALUE>avhdx</VALUE></VALUE.ARRAY>", "<VALUE.ARRAY></VALUE.ARRAY>"));
         }
     }
 }

@@ -33,11 +33,12 @@ namespace Hypvmng.Tests
             return folder;
         }
 
-        /// <summary>Runs a test against the shipped host file renamed to newName, alone in the stand-in's host folder.</summary>
-        public static void WithCopy(string file, string oldName, string newName, Action test)
+        /// <summary>Runs a test against the shipped host file renamed to newName (and changed by edit), alone in the stand-in's host folder.</summary>
+        public static void WithCopy(string file, string oldName, string newName, Action test, Func<string, string> edit = null)
         {
             string folder = NewFolder();
-            File.WriteAllText(Path.Combine(folder, newName + ".xml"), Shipped(file).Replace(oldName, newName));
+            string text = Shipped(file).Replace(oldName, newName);
+            File.WriteAllText(Path.Combine(folder, newName + ".xml"), edit == null ? text : edit(text));
             string before = Environment.GetEnvironmentVariable("WMI_STANDIN_HOSTS");
             Environment.SetEnvironmentVariable("WMI_STANDIN_HOSTS", folder);
             try

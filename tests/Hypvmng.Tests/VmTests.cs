@@ -31,6 +31,11 @@ namespace Hypvmng.Tests
             Assert.Equal(root, settings["ConfigurationDataRoot"]);
             Assert.True((bool)settings["SecureBootEnabled"]);
             Assert.Equal(2, Wmi.Parts(guid, "Msvm_ResourceAllocationSettingData").Count(p => (ushort)p["ResourceType"] == 6));
+
+            // the steps VmCreateMachine takes: notes can't be set this way on a v2 host; an unknown VM gets no controller
+            GlobalVars gv = SessionManager.FindSession("");
+            Assert.Equal(1, HypOperations.SetVmNotes(Utility.GetTargetComputer("Create01", gv.m_MngScope, guid), "changed", gv));
+            Assert.Equal(2, HypOperations.AddSCSIController("NoSuchVm", "", gv));
         }
 
         [Fact]

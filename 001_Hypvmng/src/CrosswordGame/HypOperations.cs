@@ -475,7 +475,7 @@ namespace Hypvmng
                     ManagementObjectCollection moVolumns = searcher1.Get();
                     foreach (ManagementObject mo in moVolumns)
                     {
-                        string FileSystem = mo["FileSystem"].ToString();
+                        string FileSystem = (string)mo["FileSystem"];
                         Logger.WriteLogLine(FileSystem);
                         if (FileSystem == "CSVFS")
                         {

@@ -111,7 +111,8 @@ namespace Hypvmng
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                Logger.WriteLogLine(ex.ToString());
+                throw;
             }
             // VM 第２世代 対応 
             // 第２世代のＶＭではpathがnullという内容のエラーが出るので対応
@@ -205,7 +206,7 @@ namespace Hypvmng
             {
                 try
                 {
-                    outputFile.WriteLine(string.Format("<{0}>{1}</{0}>", prop.Name.Replace("&", "&amp;"), prop.Value.ToString().Replace("&", "&amp;")));
+                    outputFile.WriteLine(string.Format("<{0}>{1}</{0}>", prop.Name.Replace("&", "&amp;"), prop.Value.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")));
                 }
                 catch (Exception) { }
             }
@@ -289,7 +290,7 @@ namespace Hypvmng
                         }
                         if (dedupInfo.ExcludeFileType != null)
                         {
-                            Logger.WriteLogLine(string.Format("Item ExcludeFileType {0}", dedupInfo.ExcludeFileType));
+                            Logger.WriteLogLine(string.Format("Item ExcludeFileType {0}", string.Join(", ", dedupInfo.ExcludeFileType)));
                         }
                         if (dedupInfo.ExcludeFileTypeDefault != null)
                         {
@@ -297,11 +298,11 @@ namespace Hypvmng
                         }
                         if (dedupInfo.ExcludeFolder != null)
                         {
-                            Logger.WriteLogLine(string.Format("Item ExcludeFolder {0}", dedupInfo.ExcludeFolder));
+                            Logger.WriteLogLine(string.Format("Item ExcludeFolder {0}", string.Join(", ", dedupInfo.ExcludeFolder)));
                         }
                         if (dedupInfo.NoCompressionFileType != null)
                         {
-                            Logger.WriteLogLine(string.Format("Item NoCompressionFileType {0}", dedupInfo.NoCompressionFileType));
+                            Logger.WriteLogLine(string.Format("Item NoCompressionFileType {0}", string.Join(", ", dedupInfo.NoCompressionFileType)));
                         }
 
                         list.Add(dedupInfo);

@@ -46,9 +46,10 @@ namespace Hypvmng
             {
                 try
                 {
-                    inParams = sysGlobals.m_virtualSystemService.GetMethodParameters("GetVirtualSystemImportSettingData");
+                    inParams = sysGlobals.m_virtualSystemService.GetMethodParameters("ImportVirtualSystem");
                     inParams["ImportDirectory"] = strPathToSsFolder;
-                    outParam = sysGlobals.m_virtualSystemService.InvokeMethod("ImportSystemDefinition", inParams, null);
+                    inParams["GenerateNewID"] = false;
+                    outParam = sysGlobals.m_virtualSystemService.InvokeMethod("ImportVirtualSystem", inParams, null);
 
                     if ((UInt32)outParam["ReturnValue"] == WMI_JOB_STARTED)
                     {
@@ -62,10 +63,15 @@ namespace Hypvmng
                     else if ((UInt32)outParam["ReturnValue"] == 0)
                     {
                     }
+                    else
+                    {
+                        nResult = EC_ERROR_IMPORTDEF_FAILED;
+                    }
                 }
                 catch (Exception e)
                 { 
                     Logger.WriteLogLine("StcImportFromXml Exception thrown.(v1)");
+                    nResult = EC_ERROR_IMPORTDEF_FAILED;
                 }
               }      
 
@@ -93,7 +99,7 @@ namespace Hypvmng
                             nResult = EC_ERROR_IMPORTDEF_FAILED;
                         }
                     }
-                    else if ((UInt32)outParam["ReturnValue"] == 0)
+                    if (nResult == 0 && ((UInt32)outParam["ReturnValue"] == 0 || (UInt32)outParam["ReturnValue"] == WMI_JOB_STARTED))
                     {
                         Logger.WriteLogLine("ImportSystemDefinition for VM succeeded");
                         ManagementObject systemSettings = new ManagementObject(outParam["ImportedSystem"].ToString());
@@ -157,7 +163,7 @@ namespace Hypvmng
                             // b:  Now after removing defex - Realize sys.
                             Logger.WriteLogLine("Realizing planned imported config");
                             inParams = sysGlobals.m_virtualSystemService.GetMethodParameters("RealizePlannedSystem");
-                            inParams["PlannedSystem"] = systemSettings.Path;
+                            inParams["PlannedSystem"] = systemSettings.Path.Path;
                             outParam = sysGlobals.m_virtualSystemService.InvokeMethod("RealizePlannedSystem", inParams, null);
 
                             if ((UInt32)outParam["ReturnValue"] == WMI_JOB_STARTED)
@@ -165,17 +171,22 @@ namespace Hypvmng
                                 if (Utility.JobCompleted(outParam, sysGlobals.m_MngScope) == false)
                                 {
                                     Logger.WriteLogLine("RealizePlannedSystem for VM failed");
+                                    nResult = EC_ERROR_IMPORTDEF_FAILED;
                                 }
                                 else
                                 {
                                     Logger.WriteLogLine("RealizePlannedSystem for VM succeeded");
                                 }
                             } // realize sys
-                            else
+                            else if ((UInt32)outParam["ReturnValue"] != 0)
                             {
                                 nResult = EC_ERROR_IMPORTDEF_FAILED;
                             }
                         }
+                    }
+                    else
+                    {
+                        nResult = EC_ERROR_IMPORTDEF_FAILED;
                     }
                 }
                 catch (Exception e1)
@@ -183,7 +194,7 @@ namespace Hypvmng
                     Logger.WriteLogLine("StcImportFromXml Exception thrown.(v2)");
                     Thread.Sleep(1000);
                     Logger.WriteLogLine(e1.ToString());
-                    
+                    nResult = EC_ERROR_IMPORTDEF_FAILED;
                 }
             }
 
@@ -365,6 +376,10 @@ namespace Hypvmng
                                 if (Utility.JobCompleted(outParam, sysGlobals.m_MngScope) == true)
                                 {
                                     Logger.WriteLogLine("VmExportVmBackupCheckpoint Task Completed");
+                                }
+                                else
+                                {
+                                    nResult = EC_ERROR_EXPORT_RCT_SNAPSHOT;
                                 }
                             }    // Export virtual system operation run successfully
                             else if ((UInt32)outParam["ReturnValue"] == 0)
@@ -574,6 +589,10 @@ namespace Hypvmng
                                             refPointInfo.nConsistencyLevel = (UInt16)refPoint["ConsistencyLevel"];
                                             refPointInfo.lstVirtualDiskIdentifiers = new List<string>((string[])refPoint["VirtualDiskIdentifiers"]);
                                             refPointInfo.ResilientChangeTrackingIdentifiers = new List<string>((string[])refPoint["ResilientChangeTrackingIdentifiers"]);
+                                        }
+                                        else
+                                        {
+                                            nResult = EC_ERROR_CONVERT_RCT_SNAPSHOT;
                                         }
                                     }
                                     else if ((UInt32)objOutParam["ReturnValue"] == 0)
@@ -870,9 +889,9 @@ namespace Hypvmng
                         ManagementObjectCollection cpol;
                         // store the created checkpoint id
                         ManagementObject objCheckPoint = Utility.GetVirtualSystemSnapshot(objVM, "", out cpol, true, sysGlobals.wmiType);
-                        outStrCheckPointId = objCheckPoint["InstanceID"].ToString();
                         if (objCheckPoint != null)
                         {
+                            outStrCheckPointId = objCheckPoint["InstanceID"].ToString().Substring(10, 36);
                             objCheckPoint.Dispose();
                         }
 
@@ -1082,16 +1101,21 @@ namespace Hypvmng
                 }
 
                 Logger.WriteLogLine(string.Format("Setting CPU number {0}", nCpu));
-                nResult = SetCpuCount(vm, (ulong)nCpu, sysGlobals);
-                if (nResult > 0)
+                int nStepResult = SetCpuCount(vm, (ulong)nCpu, sysGlobals);
+                if (nStepResult > 0)
                 {
                     Logger.WriteLogLine(string.Format("ERROR: Setting CPU number {0}", nCpu));
+                    nResult = nStepResult;
                 }
 
                 for (int i = 0; i < nAddSCSI; i++)
                 {
                     Logger.WriteLogLine(string.Format("Adding SCSI controller({0})", i));
-                    nResult = AddSCSIController(inStrVmName, strGuid, sysGlobals);
+                    nStepResult = AddSCSIController(inStrVmName, strGuid, sysGlobals);
+                    if (nStepResult > 0)
+                    {
+                        nResult = nStepResult;
+                    }
                 }
             }
 

@@ -94,7 +94,7 @@ namespace Hypvmng
             virtualMachineSettings = Utility.GetVirtualMachineSettings(targetComputer);
             if (virtualMachineSettings == null)
             {
-                nReturn = 9;
+                return 9;
             }
 
             // Find switch
@@ -116,10 +116,15 @@ namespace Hypvmng
             
             if (NetWorkItems.wmiType == 1)
             {
-                string strResourceName = foundSwitch.Path.Path;
+                string strResourceName = foundSwitch == null ? "" : foundSwitch.Path.Path;
                 ethSynthesticAdapter = GetDefaultSyntheticAdapter(NetWorkItems);
                 ethSynthesticAdapter["ElementName"] = strName;
                 ethSynthesticAdapter["VirtualSystemIdentifiers"] = new string[] { "{" + Guid.NewGuid() + "}" };
+                if (strAddressMAc.Length > 0)
+                {
+                    ethSynthesticAdapter["Address"] = strAddressMAc;
+                    ethSynthesticAdapter["StaticMacAddress"] = true;
+                }
 
                 changeParams = NetWorkItems.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                 changeParams["TargetSystem"] = targetComputer.Path.Path;
@@ -148,14 +153,11 @@ namespace Hypvmng
             }
 
             // if the host is creating the resource, create it
-            if ((uint)setResult.Properties["ReturnValue"].Value == 4096)
+            if ((uint)setResult.Properties["ReturnValue"].Value == 4096 && !Utility.JobCompleted(setResult, NetWorkItems.m_MngScope))
             {
-                if (!Utility.JobCompleted(setResult, NetWorkItems.m_MngScope))
-                {
-                    nReturn = 10;
-                }
+                nReturn = 10;
             }
-            else if ((uint)setResult.Properties["ReturnValue"].Value == 0)
+            else if ((uint)setResult.Properties["ReturnValue"].Value == 0 || (uint)setResult.Properties["ReturnValue"].Value == 4096)
             {
                 nReturn = 0;
                 if (NetWorkItems.wmiType == 1)
@@ -195,13 +197,8 @@ namespace Hypvmng
                             newPort["Connection"] = new string[] { foundSwitch.Path.Path };
 
                             changeParams = NetWorkItems.m_virtualSystemService.GetMethodParameters("ModifyVirtualSystemResources");
-                            changeParams["ComputerSystem"] = virtualMachineSettings.Path.Path;
+                            changeParams["ComputerSystem"] = targetComputer.Path.Path;
                             changeParams["ResourcesettingData"] = new string[] { newPort.GetText(TextFormat.WmiDtd20) };
-
-                            if (strAddressMAc.Length > 0)
-                            {
-                                changeParams["Address"] = strAddressMAc;
-                            }
                             setfinalResult = NetWorkItems.m_virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", changeParams, null);
                         }
                         if (NetWorkItems.wmiType == 2)
@@ -219,11 +216,16 @@ namespace Hypvmng
                         {
                             if (!Utility.JobCompleted(setfinalResult, NetWorkItems.m_MngScope))
                             {
+                                nReturn = 10;
                             }
                         }
                         else if ((uint)setfinalResult.Properties["ReturnValue"].Value == 0)
                         {
                             nReturn = 0;
+                        }
+                        else
+                        {
+                            nReturn = 10;
                         }
                     }
                 }
@@ -543,7 +545,7 @@ namespace Hypvmng
             virtualMachine = Utility.GetTargetComputer(strVmName, gbVars.m_MngScope, strIdGuid);
             if (virtualMachine == null)
             {
-                nReturn = 2;
+                return 2;
             }
 
             virtualMachineSettings = Utility.GetVirtualMachineSettings(virtualMachine);
@@ -842,7 +844,7 @@ namespace Hypvmng
             }
             ManagementObject kvpSettings = Utility.GetFirstObjectFromCollection(
                 Utility.GetVirtualMachineSettings(virtualMachine).GetRelated("Msvm_KvpExchangeComponentSettingData"), false);
-            foreach (string strItem in (string[])kvpSettings["HostExchangeItems"])
+            foreach (string strItem in (string[])kvpSettings["HostExchangeItems"] ?? new string[0])
             {
                 XPathNavigator nav = new XPathDocument(new StringReader(strItem)).CreateNavigator();
                 XPathNavigator name = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Name']/VALUE");
@@ -1077,7 +1079,7 @@ namespace Hypvmng
                 if (bootSet.wmiType == 2)
                 {
                     inParams = bootSet.m_virtualSystemService.GetMethodParameters("DestroySystem");
-                    inParams["AffectedSystem"] = targetComputer.Path;
+                    inParams["AffectedSystem"] = targetComputer.Path.Path;
                     returnValue = bootSet.m_virtualSystemService.InvokeMethod("DestroySystem", inParams, null);
                 }
                 

@@ -56,6 +56,10 @@ namespace Hypvmng
             {
                 m_virtualSystemSnapshotService.Dispose();
             }
+            if (m_virtualSystemSnapshotServiceHyp != null)
+            {
+                m_virtualSystemSnapshotServiceHyp.Dispose();
+            }
             if (m_KvpExchangeDataItem != null)
             {
                 m_KvpExchangeDataItem.Dispose();

@@ -142,17 +142,17 @@ namespace ISCSI
       }
 
       buff = String.Format(@"\\{0}\root\WMI", strTargetMachine);
-      bstorage = false;
+      bool bwmi = false;
 
       try
       {
         gbVars.m_storageWmi = new ManagementScope(buff, option);
         gbVars.m_storageWmi.Connect();
-        bstorage = true;
+        bwmi = true;
       }
       catch (Exception)
       {
-        bstorage = false;
+        bwmi = false;
       }
 
       if (!bstorage)
@@ -202,6 +202,7 @@ namespace ISCSI
         {
           gbVars.m_StorageScope = new ManagementScope(buff, option);
           gbVars.m_StorageScope.Connect();
+          bstorage = true;
         }
         catch (Exception)
         {
@@ -209,6 +210,10 @@ namespace ISCSI
         }
       }
 
+      if (!bstorage || !bwmi)
+      {
+        nReturn = ErrorCodes.ErrorGetHypervApi;
+      }
       return nReturn;
     }
 
@@ -281,9 +286,14 @@ namespace ISCSI
           catch (Exception msExc)
           {
             Logger.WriteLogLine(String.Format("Exception Remove portal :{0}", msExc.ToString()));
+            nReturn = ErrorCodes.ErrorIscisiAddPortalItem;
           }
           item.Dispose();
           remParams.Dispose();
+        }
+        else
+        {
+          nReturn = ErrorCodes.ErrorIscisiPotalNotFound;
         }
 
       }
@@ -504,7 +514,7 @@ namespace ISCSI
       {
         try
         {
-          rscObj.InvokeMethod("Refresh", new Object[] { });
+          item.InvokeMethod("Refresh", new Object[] { });
         }
         catch (Exception mExec)
         {
@@ -638,8 +648,8 @@ namespace ISCSI
               Logger.WriteLogLine(item["SessionId"].ToString());
               Logger.WriteLogLine(item["InitiatorName"].ToString());
               Logger.WriteLogLine(item["TargetName"].ToString());
-              Logger.WriteLogLine(item["Devices"].ToString());
-              var dmgtObject = (ManagementBaseObject[])(item["Devices"]);
+              Logger.WriteLogLine(Convert.ToString(item["Devices"]));
+              var dmgtObject = (ManagementBaseObject[])(item["Devices"]) ?? new ManagementBaseObject[0];
               Logger.WriteLogLine(string.Format("There are {0} devices found ", dmgtObject.Count()));
               if (dmgtObject.Count() == 0)
               {

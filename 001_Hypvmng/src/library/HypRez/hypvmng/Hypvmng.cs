@@ -487,7 +487,7 @@ namespace Hypvmng
         void ListAddItem(ref List<RezoomDiskInfo> lstFiles, RezoomDiskInfo newItem)
         {
             //Check that the item is not already there
-            bool isNewItem = false;
+            bool isNewItem = newItem.strFileName.EndsWith(".iso", StringComparison.OrdinalIgnoreCase);
             foreach (RezoomDiskInfo rzmInfo in lstFiles)
             {
                 if (rzmInfo.strFileName == newItem.strFileName)
@@ -496,7 +496,7 @@ namespace Hypvmng
                 }
 
                 //we are using ISO images for rezooming, ignore and continue
-                if(newItem.strFileName.Substring(newItem.strFileName.Length - 4).Equals(".iso", StringComparison.OrdinalIgnoreCase) == true)
+                if(newItem.strFileName.EndsWith(".iso", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     isNewItem = true;
                 }
@@ -926,6 +926,10 @@ namespace Hypvmng
             {
                 return 1;
             }
+            catch (System.InvalidOperationException)
+            {
+                return 1;
+            }
 
             return 0;
         }
@@ -943,10 +947,13 @@ namespace Hypvmng
             catch(System.Exception)
             {
                 Logger.WriteLogLine("Error removing key: " + strTargetName);
-                iScsiKey.Close();
+                retval = 1;
             }
 
-            iScsiKey.Close();
+            if (iScsiKey != null)
+            {
+                iScsiKey.Close();
+            }
 
             Logger.WriteLogLine("finish RemoveISCSITarget");
             return retval;
@@ -985,9 +992,9 @@ namespace Hypvmng
                 subKey.SetValue("SourceDisksType0", "1");
                 subKey.SetValue("TargetEnabled", 1);
                 subKey.Close();
+                iScsiKey.Close();
             }
 
-            iScsiKey.Close();
             Logger.WriteLogLine("Finished regestering target");
 
 

@@ -287,7 +287,7 @@ namespace Hypvmng
                                 if (null != nav)
                                     vHDSettingDataInstance["MaxInternalSize"] = nav.Value;
                             }
-                            nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='PhysicalSectorSize']");
+                            nav = doc.CreateNavigator().SelectSingleNode("/INSTANCE/PROPERTY[@NAME='PhysicalSectorSize']");
                             if (null != nav)
                             {
                                 nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='PhysicalSectorSize']/VALUE/child::text()");
@@ -296,7 +296,7 @@ namespace Hypvmng
                                     vHDSettingDataInstance["PhysicalSectorSize"] = nav.Value;
                                 }
                             }
-                            nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='BlockSize']");
+                            nav = doc.CreateNavigator().SelectSingleNode("/INSTANCE/PROPERTY[@NAME='BlockSize']");
                             if (null != nav)
                             {
                                 nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='BlockSize']/VALUE/child::text()");
@@ -305,7 +305,7 @@ namespace Hypvmng
                                     vHDSettingDataInstance["BlockSize"] = nav.Value;
                                 }
                             }
-                            nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='LogicalSectorSize']");
+                            nav = doc.CreateNavigator().SelectSingleNode("/INSTANCE/PROPERTY[@NAME='LogicalSectorSize']");
                             if (null != nav)
                             {
                                 nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='LogicalSectorSize']/VALUE/child::text()");
@@ -314,7 +314,7 @@ namespace Hypvmng
                                     vHDSettingDataInstance["LogicalSectorSize"] = nav.Value;
                                 }
                             }
-                            nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Format']");
+                            nav = doc.CreateNavigator().SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Format']");
                             if (null != nav)
                             {
                                 nav = nav.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Format']/VALUE/child::text()");
@@ -582,14 +582,13 @@ namespace Hypvmng
 
                     }
 
-                    if ((UInt32)outParams["ReturnValue"] == (UInt32)4096) //Need to check Job status
+                    if ((UInt32)outParams["ReturnValue"] == (UInt32)4096 && !Utility.JobCompleted(outParams, gbTarget.m_MngScope)) //Need to check Job status
                     {
-                        if (!Utility.JobCompleted(outParams, gbTarget.m_MngScope))
-                            nResult = 3;
+                        nResult = 3;
                     }
                     else
                     {
-                        if ((UInt32)outParams["ReturnValue"] == (UInt32)0)
+                        if ((UInt32)outParams["ReturnValue"] == (UInt32)0 || (UInt32)outParams["ReturnValue"] == (UInt32)4096)
                         {
                             PropertyDataCollection properties = outParams.Properties;
                             Console.WriteLine("---------------------------------------");
@@ -607,7 +606,7 @@ namespace Hypvmng
                         else // some error happened
                             nResult = 3;
                     }
-					if(strVirtualDiskFile.Length>0) // was there a filename passed in, add it
+					if(strVirtualDiskFile.Length>0 && 0 == nResult) // was there a filename passed in, add it
 					{
 						//Attach the disk to the controller
 						if(null != inParams)
@@ -617,8 +616,8 @@ namespace Hypvmng
                             inParams = gbTarget.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             if (1000 == nPhyHardDiskNum)
                             {
-                                inParams["ResourcesettingData"] = new string[] { GetOpticalDrive(gbTarget.m_MngScope, "", DiskController.Path.Path,
-                                String.Format("{0}", nControllerUnitNum), gbTarget) };
+                                inParams["ResourcesettingData"] = new string[] { GetDiskSettings(gbTarget.m_MngScope, ResourceType.ResTypVirtualDisk, "Microsoft Virtual CD/DVD Disk", strVirtualDiskFile,
+                                newDiskResourceSettings.Path.Path, "", gbTarget, true) };
 
                             }
                             else
@@ -648,7 +647,7 @@ namespace Hypvmng
                             inParams["ResourceSettings"] = new string[] { GetDiskSettings(gbTarget.m_MngScope, ResourceType.ResTypVirtualDisk, "Microsoft:Hyper-V:Virtual Hard Disk", strVirtualDiskFile,
                                 newDiskResourceSettings.Path.Path, "", gbTarget, true)
                             };
-                            inParams["AffectedConfiguration"] = theTargetComputer.Path.Path;
+                            inParams["AffectedConfiguration"] = vmSettings.Path.Path;
                             outParams = gbTarget.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                         }
 
@@ -794,6 +793,7 @@ EndofLine:
                             if (!Utility.JobCompleted(outParams, gbTarget.m_MngScope))
                             {
                                 Logger.WriteLogLine("Failed to apply checkpoint");
+                                nResult = ErrorCodes.ErrorGeneralException;
                             }
                         }
                         else
@@ -805,6 +805,7 @@ EndofLine:
                             else // some error happened
                             {
                                 Logger.WriteLogLine(String.Format("apply virtual checkpoint failed with error {0}",outParams["ReturnValue"]));
+                                nResult = ErrorCodes.ErrorGeneralException;
                             }
                         }
 					}

@@ -50,16 +50,22 @@ namespace Hypvmng
 	            }
             }
 
+            if (outParams2 == null)
+            {
+                return 1;
+            }
             if (4096 == (uint)outParams2.Properties["ReturnValue"].Value)
             {
                 if(!Utility.JobCompleted(outParams2, gbVars.m_MngScope))
                 {
                     Console.WriteLine("Failed to Modify VM");
+                    return 1;
                 }
             }
             else if (0 != (uint)outParams2.Properties["ReturnValue"].Value)
             {
                 Console.WriteLine("Failed to modify VM. Error {0}", outParams2.Properties["ReturnValue"].Value);
+                return 1;
             }
             
             return 0;
@@ -87,6 +93,7 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine ("Killing rezoommount process before starting a new one");
                 KillRezoomMnt(rezoommountInstances[i].Id);
+                rezoommountInstances[i].Dispose();
             }
 
             Logger.WriteLogLine("starting a rezoommount process");
@@ -96,6 +103,7 @@ namespace Hypvmng
             myProcess.Start();
             rezoommntProcId = myProcess.Id;
             Logger.WriteLogLine(string.Format("The rezoommount procid is {0}", myProcess.Id));
+            myProcess.Dispose();
             return rezoommntProcId;
         }
 
@@ -440,14 +448,11 @@ namespace Hypvmng
                         outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                     }
 
-                    if (4096 == (uint)outParams.Properties["ReturnValue"].Value)
+                    if (4096 == (uint)outParams.Properties["ReturnValue"].Value && !Utility.JobCompleted(outParams, gbVars.m_MngScope))
                     {
-                        if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
-                        {
-                            nRet = 3;
-                        }
+                        nRet = 3;
                     }
-                    else if (0 == (uint)outParams.Properties["ReturnValue"].Value)
+                    else if (0 == (uint)outParams.Properties["ReturnValue"].Value || 4096 == (uint)outParams.Properties["ReturnValue"].Value)
                     {
                         Console.WriteLine("---------------------------------------");
 
@@ -469,7 +474,7 @@ namespace Hypvmng
                     }
 
                     // Add Virtual Hard Disk
-                    if (strVirtualDiskFile.Length > 0)
+                    if (strVirtualDiskFile.Length > 0 && 0 == nRet)
                     {
                         if (inParams != null)
                         {
@@ -514,7 +519,7 @@ namespace Hypvmng
                                     true)
                             };
 
-                            inParams["AffectedConfiguration"] = targetComputer.Path.Path;
+                            inParams["AffectedConfiguration"] = objEmbeddedInstance.Path.Path;
                             outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                         }
 
@@ -866,6 +871,7 @@ namespace Hypvmng
                     catch (Exception e)
                     {
                         Logger.WriteLogLine("**Exception occured :" + e.ToString());
+                        nRet = ErrorCodes.ErrorSetPhyDisk;
                     }
                 }
             }

@@ -43,6 +43,9 @@ namespace Hypvmng
             {
                 foreach (ManagementObject fmsMgmt in fmsMgmts)
                 {
+                    StreamWriter sw = null;
+                    try
+                    {
                     isClusterVolume = false;
                     strClusterVolumePath = "";
 
@@ -67,8 +70,6 @@ namespace Hypvmng
                             }
                         }
                     }
-
-                    StreamWriter sw = null;
 
                     if (bIsHost)
                     {
@@ -195,7 +196,7 @@ namespace Hypvmng
                                         nav2 = nav2.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()");
                                         if (nav2 != null)
                                         {
-                                            sw.WriteLine(String.Format("<Guest_OSname>{0}</Guest_OSname>", nav2.Value));
+                                            sw.WriteLine(String.Format("<Guest_OSname>{0}</Guest_OSname>", nav2.Value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")));
                                         }
                                     }
                                 }
@@ -213,7 +214,7 @@ namespace Hypvmng
                                         nav2 = nav2.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()");
                                         if (nav2 != null)
                                         {
-                                            sw.WriteLine(String.Format("<Guest_FullyQualifiedDomainName>{0}</Guest_FullyQualifiedDomainName>", nav2.Value));
+                                            sw.WriteLine(String.Format("<Guest_FullyQualifiedDomainName>{0}</Guest_FullyQualifiedDomainName>", nav2.Value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")));
                                         }
                                     }
                                 }
@@ -287,7 +288,7 @@ namespace Hypvmng
                                         nav2 = nav2.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()");
                                         if (nav2 != null)
                                         {
-                                            sw.WriteLine(String.Format("<Guest_OSVersion>{0}</Guest_OSVersion>", nav2.Value));
+                                            sw.WriteLine(String.Format("<Guest_OSVersion>{0}</Guest_OSVersion>", nav2.Value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")));
                                         }
                                     }
                                 }
@@ -621,11 +622,22 @@ namespace Hypvmng
                     {
                         MoveFileToCSVLocation(strDumpPath + strVMName + ".xml", strClusterVolumePath);
                     }
+                    }
+                    catch (Exception err)
+                    {
+                        Logger.WriteLogLine("Exception creating XML files " + err.Message);
+                        errDump = ErrorCodes.ErrorGeneralException;
+                        if (sw != null)
+                        {
+                            sw.Close();
+                        }
+                    }
                 }
                 }
             catch (Exception err)
             {
                 Logger.WriteLogLine("Exception creating XML files " + err.Message);
+                errDump = ErrorCodes.ErrorGeneralException;
             }
 
             Logger.WriteLogLine("Dump End");
@@ -665,7 +677,7 @@ namespace Hypvmng
             {
                 for (int i = 0; i < 30; i++)
                 {
-                    String path = String.Format(@"C:\ClusterStorage\Volume{0}\Windows", i);
+                    String path = String.Format(@"C:\ClusterStorage\Volume{0}\Windows\Temp\NJ\rzm_cache", i);
 
                     Logger.WriteLogLine("Checking cache " + path);
 
@@ -715,6 +727,10 @@ namespace Hypvmng
             SplitAuthInfo(ref strUserName, ref strDomain);
 
             int iReturnValue = GetManageObjectAndScope(strTargetMachine, strDomain, strUserName, strPassword, ref m_globalVars);
+            if (iReturnValue > 0)
+            {
+                return iReturnValue;
+            }
             ManagementClass manager = new ManagementClass(m_globalVars.m_RootScope, new ManagementPath("Win32_Share"), null);
             ManagementBaseObject inParams = null;
             ManagementBaseObject outParams;

@@ -486,17 +486,11 @@ namespace Hypvmng
 
         void ListAddItem(ref List<RezoomDiskInfo> lstFiles, RezoomDiskInfo newItem)
         {
-            //Check that the item is not already there
+            //Check that the item is not already there; we are using ISO images for rezooming, ignore them
             bool isNewItem = newItem.strFileName.EndsWith(".iso", StringComparison.OrdinalIgnoreCase);
             foreach (RezoomDiskInfo rzmInfo in lstFiles)
             {
                 if (rzmInfo.strFileName == newItem.strFileName)
-                {
-                    isNewItem = true;
-                }
-
-                //we are using ISO images for rezooming, ignore and continue
-                if(newItem.strFileName.EndsWith(".iso", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     isNewItem = true;
                 }

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 
-namespace b
+namespace CrtImplementationDetails
 {
     [Serializable]
     internal class OpenMPWithMultipleAppdomainsException : Exception

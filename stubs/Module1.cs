@@ -1,4 +1,4 @@
-// Stand-in for the native MSVC std::string routines of the mixed-mode CalbeZo (um = tidy/release, ui = assign a
+// Stand-in for the native MSVC std::string routines of the mixed-mode CalbeZo (Tidy releases the buffer, Assign assigns a
 // substring), compiled into CalbeZo. NativeVector is the 24-byte MSVC std::string: a 16-byte buffer (or a heap
 // pointer when capacity >= 16), the size at offset 16 and the capacity at offset 20. Heap memory is Marshal's.
 using System;
@@ -19,7 +19,7 @@ internal static unsafe class Module1
     static ref uint Capacity(NativeVector* s) { return ref *(uint*)((byte*)s + 20); }
 
     /// <summary>Releases the heap buffer when the string was built, leaving an empty string of capacity 15.</summary>
-    public static void um(NativeVector* s, bool built, uint newSize)
+    public static void Tidy(NativeVector* s, bool built, uint newSize)
     {
         if (built && Capacity(s) >= BufferSize)
             Marshal.FreeHGlobal((IntPtr)(*(byte**)s));
@@ -29,7 +29,7 @@ internal static unsafe class Module1
     }
 
     /// <summary>Assigns count chars (clipped to what src holds) of src from offset to dest.</summary>
-    public static void ui(NativeVector* dest, NativeVector* src, uint offset, uint count)
+    public static void Assign(NativeVector* dest, NativeVector* src, uint offset, uint count)
     {
         uint size = Size(src);
         if (offset > size) throw new ArgumentOutOfRangeException("offset");

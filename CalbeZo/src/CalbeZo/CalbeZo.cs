@@ -9,8 +9,7 @@ public class IBOperations
 {
     unsafe public void WriteLogLine(NativeCpp.NativeVector* strLogLine)
     {
-        uint nZero = 0;
-        Module1.um(strLogLine, true, nZero);
+        Module1.Tidy(strLogLine, true, 0u);
     }    
 
     unsafe public int VmDeleteMachine(char* chVmName, char* chIdGuid, char* chTargetMachine, char* chTargetDomain, char* chUsername, char* chPassword)
@@ -124,9 +123,7 @@ public class IBOperations
       String sVirDiskFilename = new String( chVirDiskFilename );
       String sVirDiskFilePath = new String( chVirDiskFilePath );
       string sVirDiskParentPath = "";
-      ushort nTypeStr = (ushort) nType;
-      ushort nFormatStr = (ushort) nFormat;
-      return HypOperations.CreateVirtualDisk(sVirDiskFilename, sVirDiskFilePath, sVirDiskParentPath, nTypeStr, nFormatStr, nMaxInternalSize, sTargetMachine, sTargetDomain, sUsername, sPassword);
+      return HypOperations.CreateVirtualDisk(sVirDiskFilename, sVirDiskFilePath, sVirDiskParentPath, (ushort) nType, (ushort) nFormat, nMaxInternalSize, sTargetMachine, sTargetDomain, sUsername, sPassword);
     }
 
     unsafe public int CreateVirtualDisk (char* chVirDiskFilename, char* chVirDiskFilePath, char* chVirDiskParentPath, int nType, int nFormat, UInt64 nMaxInternalSize, char* chTargetMachine, char* chTargetDomain, char* chUsername, char* chPassword)
@@ -139,9 +136,7 @@ public class IBOperations
       String sVirDiskFilename = new String( chVirDiskFilename );
       String sVirDiskFilePath = new String( chVirDiskFilePath );
       string sVirDiskParentPath = new String( chVirDiskParentPath );
-      ushort nTypeStr = (ushort) nType;
-      ushort nFormatStr = (ushort) nFormat;
-      return HypOperations.CreateVirtualDisk(sVirDiskFilename, sVirDiskFilePath, sVirDiskParentPath, nTypeStr, nFormatStr, nMaxInternalSize, sTargetMachine, sTargetDomain, sUsername, sPassword);
+      return HypOperations.CreateVirtualDisk(sVirDiskFilename, sVirDiskFilePath, sVirDiskParentPath, (ushort) nType, (ushort) nFormat, nMaxInternalSize, sTargetMachine, sTargetDomain, sUsername, sPassword);
     }
     
     unsafe public int VmExportVmBackupCheckpoint(char* chVmName, char* chVmIdGuid, char* chCheckUUID, char* chReferenceID, char* chExportDestination, char* chTargetMachine, char* chTargetDomain, char* chUsername, char* chPassword)

@@ -12,13 +12,13 @@ namespace NativeCpp
       {
         *(int*)((byte*)destination + 16) = 0;
         *(int*)((byte*)destination + 20) = 0;
-        Module1.um(destination, false, 0u);
-        Module1.ui(destination, source, 0u, uint.MaxValue);
+        Module1.Tidy(destination, false, 0u);
+        Module1.Assign(destination, source, 0u, uint.MaxValue);
       }
 
       unsafe public static void Release(NativeVector* vector)
       {        
-        Module1.um(vector, true, 0u);
+        Module1.Tidy(vector, true, 0u);
       }
     }
 }

@@ -42,7 +42,7 @@ namespace Hypvmng
             ManagementBaseObject inParams = null;
             ManagementBaseObject outParam = null;
 
-            if (1 == sysGlobals.wmiType)
+            if (wmiSystemClassV1 == sysGlobals.wmiType)
             {
                 try
                 {
@@ -75,7 +75,7 @@ namespace Hypvmng
                 }
               }      
 
-            if (2 == sysGlobals.wmiType)
+            if (wmiSystemClassV2 == sysGlobals.wmiType)
             {
                 try
                 {
@@ -259,7 +259,7 @@ namespace Hypvmng
             catch (Exception e)
             {
                 Logger.WriteLogLine(string.Format("Exception: VmExportVmBackupCheckpoint failed with error {0}", e.ToString()));
-                nResult = 33;
+                nResult = ErrorCodes.ErrorGetReferencePoints;
             }
 
             Logger.WriteLogLine("VmGetReferencePoints End");
@@ -730,14 +730,14 @@ namespace Hypvmng
                 ManagementObjectCollection sysTargetVMHarddiskSettings = objVM.GetRelated("Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null, null, null, false, null);
                 sysTargetVMSettingDataInstance = Utility.GetFirstObjectFromCollection(sysTargetVMHarddiskSettings, false);
                 // Step 02. Perform the snapshot.
-                if (1 == sysGlobals.wmiType) // Windows 2008
+                if (wmiSystemClassV1 == sysGlobals.wmiType) // Windows 2008
                 {
                     objInParams = sysGlobals.m_virtualSystemService.GetMethodParameters("CreateVirtualSystemSnapshot");
                     objInParams["SourceSystem"] = objVM.Path.Path;
                     outParam = sysGlobals.m_virtualSystemService.InvokeMethod("CreateVirtualSystemSnapshot", objInParams, null);
 
                 }
-                if (2 == sysGlobals.wmiType) // Windows 2012
+                if (wmiSystemClassV2 == sysGlobals.wmiType) // Windows 2012
                 {
                     try
                     {
@@ -809,7 +809,7 @@ namespace Hypvmng
                             objSnapshot = Utility.GetVirtualSystemSnapshot(objVM, "", out sysSnapshotSettingDataInstances, true, sysGlobals.wmiType);
 
                             // Step 03: Change snapshot name/element name.
-                            if (1 == sysGlobals.wmiType && strChekpointName.Length > 0)
+                            if (wmiSystemClassV1 == sysGlobals.wmiType && strChekpointName.Length > 0)
                             {
                                 objInParams = sysGlobals.m_virtualSystemService.GetMethodParameters("ModifyVirtualSystem");
                                 objSnapshot["ElementName"] = strChekpointName;
@@ -819,7 +819,7 @@ namespace Hypvmng
                                 outParam = sysGlobals.m_virtualSystemService.InvokeMethod("ModifyVirtualSystem", objInParams, null);
                             }
 
-                            if (2 == sysGlobals.wmiType && strChekpointName.Length > 0)
+                            if (wmiSystemClassV2 == sysGlobals.wmiType && strChekpointName.Length > 0)
                             {
                                 objInParams = sysGlobals.m_virtualSystemService.GetMethodParameters("ModifySystemSettings");
                                 objSnapshot["ElementName"] = strChekpointName;
@@ -831,7 +831,7 @@ namespace Hypvmng
                             outStrCheckPointId = objSnapshot["InstanceID"].ToString().Substring(10, 36);
 
                             // Step 04: Form list of virtual disks which have to be backuped.
-                            if (1 == sysGlobals.wmiType)
+                            if (wmiSystemClassV1 == sysGlobals.wmiType)
                             {
                                 ManagementObjectCollection allocDevs = sysTargetVMSettingDataInstance.GetRelated("Msvm_ResourceAllocationSettingData", "", null, null, null, null, false, null);
                                 foreach (ManagementObject mgObj in allocDevs)
@@ -850,7 +850,7 @@ namespace Hypvmng
                                     }
                                 }
                             }
-                            if (2 == sysGlobals.wmiType)
+                            if (wmiSystemClassV2 == sysGlobals.wmiType)
                             {
                                 ManagementObjectCollection allocDevs = sysTargetVMSettingDataInstance.GetRelated("Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null, null, null, false, null);
                                 foreach (ManagementObject mgObj in allocDevs)
@@ -981,7 +981,7 @@ namespace Hypvmng
 
             ManagementBaseObject inParams = null;
             ManagementBaseObject outParam = null;
-            if (1 == sysGlobals.wmiType)
+            if (wmiSystemClassV1 == sysGlobals.wmiType)
             {
                 inParams = sysGlobals.m_virtualSystemService.GetMethodParameters("DefineVirtualSystem");
                 inParams["SystemsettingData"] = GetVirtualSystemGlobalSettingDataInstance(
@@ -992,7 +992,7 @@ namespace Hypvmng
                 Logger.WriteLogLine("DefineVirtualSystem started");
                 outParam = sysGlobals.m_virtualSystemService.InvokeMethod("DefineVirtualSystem", inParams, null);
             }
-            if (2 == sysGlobals.wmiType)
+            if (wmiSystemClassV2 == sysGlobals.wmiType)
             {
                 inParams = sysGlobals.m_virtualSystemService.GetMethodParameters("DefineSystem");
                 inParams["SystemSettings"] = GetVirtualSystemGlobalSettingDataInstance(
@@ -1010,11 +1010,11 @@ namespace Hypvmng
                 if (Utility.JobCompleted(outParam, sysGlobals.m_MngScope))
                 {
                     Logger.WriteLogLine("Completed creating the VM");
-                    if (1 == sysGlobals.wmiType)
+                    if (wmiSystemClassV1 == sysGlobals.wmiType)
                     {
                         vmUUID = new ManagementObject(outParam["DefinedSystem"].ToString());
                     }
-                    if (2 == sysGlobals.wmiType)
+                    if (wmiSystemClassV2 == sysGlobals.wmiType)
                     {
                         vmUUID = new ManagementObject(outParam["ResultingSystem"].ToString());
                     }
@@ -1040,11 +1040,11 @@ namespace Hypvmng
             else if ((UInt32)outParam["ReturnValue"] == 0)
             {
                 Logger.WriteLogLine("Completed creating the VM");
-                if (1 == sysGlobals.wmiType)
+                if (wmiSystemClassV1 == sysGlobals.wmiType)
                 {
                     vmUUID = new ManagementObject(outParam["DefinedSystem"].ToString());
                 }
-                if (2 == sysGlobals.wmiType)
+                if (wmiSystemClassV2 == sysGlobals.wmiType)
                 {
                     vmUUID = new ManagementObject(outParam["ResultingSystem"].ToString());
                 }
@@ -1088,7 +1088,7 @@ namespace Hypvmng
                 nResult = EC_ERROR_VM_NOT_FOUND;
             } else 
             {
-                if (1 == sysGlobals.wmiType)
+                if (wmiSystemClassV1 == sysGlobals.wmiType)
                 {
                     SetVmNotes(vm, strNotes, sysGlobals);
                 }

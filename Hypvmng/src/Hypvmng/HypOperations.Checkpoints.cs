@@ -27,14 +27,14 @@ namespace Hypvmng
             // Check if session was created 
             if (iRetVal > 0)
             {
-                if (4 == iRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == iRetVal)
                 {
                     return (int)HyperVErrorCodes.InternalError;
                 }
                 else
                 {
                     // Some sessions already created
-                    if (100 == iRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == iRetVal)
                     {
                         iRetVal = 0;
                     }
@@ -74,14 +74,14 @@ namespace Hypvmng
                     }
                     else
                     {
-                        if (1 == gv.wmiType)
+                        if (wmiSystemClassV1 == gv.wmiType)
                         {
                             inputParam =
                             gv.m_virtualSystemService.GetMethodParameters("RemoveVirtualSystemSnapshot");
                             inputParam["SnapshotSettingData"] = checkpointToDelete.Path.Path;
                             outParams = gv.m_virtualSystemService.InvokeMethod("RemoveVirtualSystemSnapshot", inputParam, null);
                         }
-                        if (2 == gv.wmiType)
+                        if (wmiSystemClassV2 == gv.wmiType)
                         {
                             inputParam =
                             gv.m_virtualSystemSnapshotService.GetMethodParameters("DestroySnapshot");
@@ -89,7 +89,7 @@ namespace Hypvmng
                             outParams = gv.m_virtualSystemSnapshotService.InvokeMethod("DestroySnapshot", inputParam, null);
                         }
 
-                        if ((uint)outParams["ReturnValue"] == 4096)
+                        if ((uint)outParams["ReturnValue"] == WMI_JOB_STARTED)
                         {
                             if (!Utility.JobCompleted(outParams, gv.m_MngScope))
                             {
@@ -163,14 +163,14 @@ namespace Hypvmng
             // Check if session was created 
             if (iRetVal > 0)
             {
-                if (4 == iRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == iRetVal)
                 {
                     return (int)HyperVErrorCodes.InternalError;
                 }
                 else
                 {
                     // Some sessions already created
-                    if (100 == iRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == iRetVal)
                     {
                         iRetVal = 0;
                     }
@@ -321,14 +321,14 @@ namespace Hypvmng
             // Check if session was created
             if (iRetVal > 0)
             {
-                if (4 == iRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == iRetVal)
                 {
                     return (int)HyperVErrorCodes.InternalError;
                 }
                 else
                 {
                     // Some sessions already created
-                    if (100 == iRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == iRetVal)
                     {
                         iRetVal = 0;
                     }
@@ -398,7 +398,7 @@ namespace Hypvmng
                     mCheckPointData.strCheckpointDate = instance["CreationTime"].ToString();
 
 
-                    if (1 == gv.wmiType)
+                    if (wmiSystemClassV1 == gv.wmiType)
                     {
                         System.Management.ManagementObjectCollection snapShotResourceAllocSetDataArr =
                             instance.GetRelated("Msvm_ResourceAllocationSettingData", "", null, null, null, null, false, null);
@@ -484,7 +484,7 @@ namespace Hypvmng
                         }
                     }
 
-                    if (2 == gv.wmiType)
+                    if (wmiSystemClassV2 == gv.wmiType)
                     {
                         System.Management.ManagementObjectCollection snapShotMsvm_StorageAllocSetDataArr =
                             instance.GetRelated("Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null, null, null, false, null);
@@ -592,12 +592,12 @@ namespace Hypvmng
                 Logger.WriteLogLine(string.Format("-NJCURRENTNJ- UUID {0}", mCheckPointDataF.strCheckpointID));
                                 
                 System.Management.ManagementObjectCollection diskFilesArr1 = null;
-                if (1 == gv.wmiType)
+                if (wmiSystemClassV1 == gv.wmiType)
                 {
                     diskFilesArr1 =
                                 targetSettingCurrentRunning.GetRelated("Msvm_ResourceAllocationSettingData", "", null, null, null, null, false, null);
                 }
-                if (2 == gv.wmiType)
+                if (wmiSystemClassV2 == gv.wmiType)
                 {
                     diskFilesArr1 = targetSettingCurrentRunning.GetRelated("Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null, null, null, false, null);
                 }
@@ -607,7 +607,7 @@ namespace Hypvmng
                 {
                     {
 
-                        if (1 == gv.wmiType)
+                        if (wmiSystemClassV1 == gv.wmiType)
                         {
                             try
                             {
@@ -678,7 +678,7 @@ namespace Hypvmng
                                 Logger.WriteLogLine(string.Format("Exception:{0}", ex.ToString()));
                             }
                         }
-                        if (2 == gv.wmiType)
+                        if (wmiSystemClassV2 == gv.wmiType)
                         {
                             try
                             {
@@ -804,14 +804,14 @@ namespace Hypvmng
             // Check if session was created 
             if (iRetVal > 0)
             {
-                if (4 == iRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == iRetVal)
                 {
                     return (int)HyperVErrorCodes.InternalError;
                 }
                 else
                 {
                     // Some sessions already created
-                    if (100 == iRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == iRetVal)
                     {
                         iRetVal = 0;
                     }

@@ -31,7 +31,7 @@ namespace Hypvmng
             ManagementBaseObject inParams2 = null;
             ManagementBaseObject outParams2 = null;
                
-            if( 1 == gbVars.wmiType )
+            if( wmiSystemClassV1 == gbVars.wmiType )
             {
                 try 
 	            {
@@ -54,7 +54,7 @@ namespace Hypvmng
             {
                 return 1;
             }
-            if (4096 == (uint)outParams2.Properties["ReturnValue"].Value)
+            if (WMI_JOB_STARTED == (uint)outParams2.Properties["ReturnValue"].Value)
             {
                 if(!Utility.JobCompleted(outParams2, gbVars.m_MngScope))
                 {
@@ -117,7 +117,7 @@ namespace Hypvmng
                 ManagementObject objKMemSetting = Utility.GetFirstObjectFromCollection(moKMemSetting, false);
 
                 // For HyperV3Rtm
-                if( 1 == gbVars.wmiType )
+                if( wmiSystemClassV1 == gbVars.wmiType )
                 {
                     objKMemSetting["VirtualQuantity"] = strNewRam;
                     objKMemSetting["Limit"] = strNewRam;
@@ -130,7 +130,7 @@ namespace Hypvmng
                 }
 
                 // For Win2012, Win2012R2
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     objKMemSetting["VirtualQuantity"] = strNewRam;
                     objKMemSetting["Limit"] = strNewRam;
@@ -155,7 +155,7 @@ namespace Hypvmng
                 ManagementObject objProcessorSetting = Utility.GetFirstObjectFromCollection(moProcSetCol, false);
 
                 // For HyperV3Rtm
-                if( 1 == gbVars.wmiType )
+                if( wmiSystemClassV1 == gbVars.wmiType )
                 {
                     objProcessorSetting["VirtualQuantity"] = strCpuCount;
 
@@ -166,7 +166,7 @@ namespace Hypvmng
                 }
 
                 // For Win2012, Win2012R2
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     objProcessorSetting["VirtualQuantity"] = strCpuCount;
 
@@ -195,15 +195,15 @@ namespace Hypvmng
             String[] hostResources = new String[1];
             hostResources[0] = strPDisk;
 
-            allocationSettingsInstance["ResourceType"] = (ushort)ResourceType.DriveDisk;
+            allocationSettingsInstance["ResourceType"] = ResourceType.DriveDisk;
 
-            if( 1 == gbDiskVars.wmiType )
+            if( wmiSystemClassV1 == gbDiskVars.wmiType )
             {
                 allocationSettingsInstance["ResourceSubType"] = "Microsoft Physical Disk Drive";            
                 allocationSettingsInstance["Address"] = strChannel;
             }
 
-            if (2 == gbDiskVars.wmiType)
+            if (wmiSystemClassV2 == gbDiskVars.wmiType)
             {
                 allocationSettingsInstance["ResourceSubType"] = "Microsoft:Hyper-V:Physical Disk Drive";
                 allocationSettingsInstance["AddressOnParent"] = strChannel;
@@ -245,11 +245,11 @@ namespace Hypvmng
 
             if (nRet > 0)
             {
-                if (4 == nRet)
+                if (ErrorCodes.ErrorGetHypervApi == nRet)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == nRet)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nRet)
                 {
                     nRet = 0;
                 }
@@ -262,7 +262,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession("");
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             
 
@@ -270,7 +270,7 @@ namespace Hypvmng
             ManagementObject targetComputer = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid);
             if (targetComputer == null)
             {
-                nRet = 7;
+                nRet = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -281,16 +281,16 @@ namespace Hypvmng
                 {
                     Logger.WriteLogLine("FIND IDE 0");
                     nodenumber = "0";
-                    if(1 == gbVars.wmiType )
+                    if(wmiSystemClassV1 == gbVars.wmiType )
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft Emulated IDE Controller", "", nodenumber, true);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft:Hyper-V:Emulated IDE Controller", "", nodenumber, true);
                     }
                 }
@@ -298,16 +298,16 @@ namespace Hypvmng
                 {
                     Logger.WriteLogLine("FIND IDE 1");
                     nodenumber = "1";
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft Emulated IDE Controller", "", nodenumber, true);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft:Hyper-V:Emulated IDE Controller", "", nodenumber, true);
                     }
                 }
@@ -317,16 +317,16 @@ namespace Hypvmng
                     objEmbeddedInstance = Utility.GetVirtualMachineSettings(targetComputer);
                     Logger.WriteLogLine("FIND SCSI 0");
                     nodenumber = "0";
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft Synthetic SCSI Controller", "", nodenumber, false);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft:Hyper-V:Synthetic SCSI Controller", "", nodenumber, false);
                     }
                 }
@@ -335,16 +335,16 @@ namespace Hypvmng
                     objEmbeddedInstance = Utility.GetVirtualMachineSettings(targetComputer);
                     Logger.WriteLogLine("FIND SCSI 1");
                     nodenumber = "1";
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft Synthetic SCSI Controller", "", nodenumber, false);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft:Hyper-V:Synthetic SCSI Controller", "", nodenumber, false);
                     }
                 }
@@ -353,16 +353,16 @@ namespace Hypvmng
                     objEmbeddedInstance = Utility.GetVirtualMachineSettings(targetComputer);
                     Logger.WriteLogLine("FIND SCSI 2");
                     nodenumber = "2";
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft Synthetic SCSI Controller", "", nodenumber, false);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft:Hyper-V:Synthetic SCSI Controller", "", nodenumber, false);
                     }
                 }
@@ -371,23 +371,23 @@ namespace Hypvmng
                     objEmbeddedInstance = Utility.GetVirtualMachineSettings(targetComputer);
                     Logger.WriteLogLine("FIND SCSI 3");
                     nodenumber = "3";
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft Synthetic SCSI Controller", "", nodenumber, false);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingDataMsd(
-                            objEmbeddedInstance, (ushort)ResourceType.ParallelSCSIHba,
+                            objEmbeddedInstance, ResourceType.ParallelSCSIHba,
                             "Microsoft:Hyper-V:Synthetic SCSI Controller", "", nodenumber, false);
                     }
                 }
                 else
                 {
                     Logger.WriteLogLine("NO Controller set");
-                    nRet = 2;
+                    nRet = ErrorCodes.ErrorGetContoller;
                     bControllerSet = false;
                 }
 
@@ -396,13 +396,13 @@ namespace Hypvmng
                     if (bControllerSet)
                     {
                         Logger.WriteLogLine("No Controller found");
-                        nRet = 2;
+                        nRet = ErrorCodes.ErrorGetContoller;
                     }
                 }
                 else
                 {
                     // For HyperV3Rtm
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         Logger.WriteLogLine("Prepare AddVirtualSystemResources");
 
@@ -410,7 +410,7 @@ namespace Hypvmng
                         inParams["ResourcesettingData"] = new string[] { 
                             GetDiskSettings(  
                                 gbVars.m_MngScope, 
-                                (ushort)ResourceType.DriveDisk, 
+                                ResourceType.DriveDisk, 
                                 "Microsoft Synthetic Disk Drive",
                                 "",	
                                 controllerObject.Path.Path,
@@ -424,7 +424,7 @@ namespace Hypvmng
                     }
 
                     // For Win2012, Win2012R2
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         Logger.WriteLogLine("Prepare AddResourceSettings");
 
@@ -435,7 +435,7 @@ namespace Hypvmng
                         inParams["ResourceSettings"] = new string[] { 
                             GetDiskSettings(  
                                 gbVars.m_MngScope, 
-                                (ushort)ResourceType.DriveDisk, 
+                                ResourceType.DriveDisk, 
                                 "Microsoft:Hyper-V:Synthetic Disk Drive",
                                 "",	
                                 controllerObject.Path.Path,
@@ -448,21 +448,21 @@ namespace Hypvmng
                         outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                     }
 
-                    if (4096 == (uint)outParams.Properties["ReturnValue"].Value && !Utility.JobCompleted(outParams, gbVars.m_MngScope))
+                    if (WMI_JOB_STARTED == (uint)outParams.Properties["ReturnValue"].Value && !Utility.JobCompleted(outParams, gbVars.m_MngScope))
                     {
-                        nRet = 3;
+                        nRet = ErrorCodes.ErrorSetPhyDisk;
                     }
-                    else if (0 == (uint)outParams.Properties["ReturnValue"].Value || 4096 == (uint)outParams.Properties["ReturnValue"].Value)
+                    else if (0 == (uint)outParams.Properties["ReturnValue"].Value || WMI_JOB_STARTED == (uint)outParams.Properties["ReturnValue"].Value)
                     {
                         Console.WriteLine("---------------------------------------");
 
-                        if (1 == gbVars.wmiType)
+                        if (wmiSystemClassV1 == gbVars.wmiType)
                         {
                             string[] resources = (string[])outParams.Properties["NewResources"].Value;
                             objPReturn = new ManagementObject((string)resources[0]);
                         }
 
-                        if (2 == gbVars.wmiType)
+                        if (wmiSystemClassV2 == gbVars.wmiType)
                         {
                             string[] resources = (string[])outParams.Properties["ResultingResourceSettings"].Value;
                             objPReturn = new ManagementObject((string)resources[0]);
@@ -470,7 +470,7 @@ namespace Hypvmng
                     }
                     else
                     {
-                        nRet = 3;
+                        nRet = ErrorCodes.ErrorSetPhyDisk;
                     }
 
                     // Add Virtual Hard Disk
@@ -482,13 +482,13 @@ namespace Hypvmng
                         }
 
                         // For HyperV3Rtm
-                        if (1 == gbVars.wmiType)
+                        if (wmiSystemClassV1 == gbVars.wmiType)
                         {
                             inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             inParams["ResourcesettingData"] = new string[] { 
                             GetDiskSettings(  
                                 gbVars.m_MngScope, 
-                                (ushort)ResourceType.LogicalDisk, 
+                                ResourceType.LogicalDisk, 
                                 "Microsoft Virtual Hard Disk",
                                 strVirtualDiskFile,	
                                 objPReturn.Path.Path,
@@ -502,7 +502,7 @@ namespace Hypvmng
                         }
 
                         // For Win2012
-                        if (2 == gbVars.wmiType)
+                        if (wmiSystemClassV2 == gbVars.wmiType)
                         {
                             Logger.WriteLogLine("Setting up AddResourceSettings, " + strVirtualDiskFile);
 
@@ -510,7 +510,7 @@ namespace Hypvmng
                             inParams["ResourceSettings"] = new string[] { 
                                 GetDiskSettings(  
                                     gbVars.m_MngScope, 
-                                    (ushort)ResourceType.LogicalDisk, 
+                                    ResourceType.LogicalDisk, 
                                     "Microsoft:Hyper-V:Virtual Hard Disk",
                                     strVirtualDiskFile,	
                                     objPReturn.Path.Path,
@@ -523,16 +523,16 @@ namespace Hypvmng
                             outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                         }
 
-                        if (4096 == (uint)outParams.Properties["ReturnValue"].Value)
+                        if (WMI_JOB_STARTED == (uint)outParams.Properties["ReturnValue"].Value)
                         {
                             if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                             {
-                                nRet = 3;
+                                nRet = ErrorCodes.ErrorSetPhyDisk;
                             }
                         }
                         else if (0 != (uint)outParams.Properties["ReturnValue"].Value)
                         {
-                            nRet = 3;
+                            nRet = ErrorCodes.ErrorSetPhyDisk;
                         }
                     }
                 }
@@ -600,7 +600,7 @@ namespace Hypvmng
             ManagementObject targetComputer = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid);
             if (targetComputer == null)
             {
-                nRet = 7;
+                nRet = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -610,59 +610,59 @@ namespace Hypvmng
                 if( strContoller.Equals("IDE 0", StringComparison.InvariantCultureIgnoreCase) )
                 {
                     nodenumber = "0";
-                    if(1 == gbVars.wmiType )
+                    if(wmiSystemClassV1 == gbVars.wmiType )
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft Emulated IDE Controller", "", nodenumber, true);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft:Hyper-V:Emulated IDE Controller", "", nodenumber, true);
                     }
                 }
                 else if( strContoller.Equals("IDE 1", StringComparison.InvariantCultureIgnoreCase) )
                 {
                     nodenumber = "1";
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft Emulated IDE Controller", "", nodenumber, true);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.IDE,
+                            targetComputer, ResourceType.IDE,
                             "Microsoft:Hyper-V:Emulated IDE Controller", "", nodenumber, true);
                     }
                 }
                 else if( strContoller.Equals("SCSI 0", StringComparison.InvariantCultureIgnoreCase) )
                 {
                     nodenumber = "0";
-                    if (1 == gbVars.wmiType)
+                    if (wmiSystemClassV1 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.ParallelSCSIHba,
+                            targetComputer, ResourceType.ParallelSCSIHba,
                             "Microsoft Synthetic SCSI Controller", "", nodenumber, false);
                     }
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         controllerObject = Utility.GetResourceAllocationsettingData(
-                            targetComputer, (ushort)ResourceType.ParallelSCSIHba,
+                            targetComputer, ResourceType.ParallelSCSIHba,
                             "Microsoft:Hyper-V:Synthetic SCSI Controller", "", nodenumber, false);
                     }
                 }
                 else
                 {
-                    nRet = 2;
+                    nRet = ErrorCodes.ErrorGetContoller;
                 }
 
                 if (controllerObject == null)
                 {
-                    nRet = 2;
+                    nRet = ErrorCodes.ErrorGetContoller;
                 }
                 else
                 {
@@ -674,12 +674,12 @@ namespace Hypvmng
 
                     if (1000 != nPhyHardDiskNum && objPhyDisk == null)
                     {
-                        nRet = 5;
+                        nRet = ErrorCodes.ErrorGetPhyDisk;
                     }
                     else
                     {
                         // For HyperV3Rtm
-                        if (1 == gbVars.wmiType)
+                        if (wmiSystemClassV1 == gbVars.wmiType)
                         {
                             inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             if (1000 == nPhyHardDiskNum)
@@ -696,7 +696,7 @@ namespace Hypvmng
                         }
 
                         // For Win2012
-                        if (2 == gbVars.wmiType)
+                        if (wmiSystemClassV2 == gbVars.wmiType)
                         {
                             // Need to get embedded object - Target vm settings
                             objEmbeddedInstance = Utility.GetVirtualMachineSettings(targetComputer);
@@ -715,17 +715,17 @@ namespace Hypvmng
                             outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                         }
 
-                        if (4096 == (uint)outParams.Properties["ReturnValue"].Value)
+                        if (WMI_JOB_STARTED == (uint)outParams.Properties["ReturnValue"].Value)
                         {
                             if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                             {
-                                nRet = 3;
+                                nRet = ErrorCodes.ErrorSetPhyDisk;
                                 MessageBox.Show("error");
                             }
                         }
                         else if (0 != (uint)outParams.Properties["ReturnValue"].Value)
                         {
-                            nRet = 3;
+                            nRet = ErrorCodes.ErrorSetPhyDisk;
                             MessageBox.Show("error");
                         }
                         Logger.WriteLogLine("AttachPhysicalDisk End");
@@ -769,11 +769,11 @@ namespace Hypvmng
             int nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (nRet > 0)
             {
-                if (4 == nRet)
+                if (ErrorCodes.ErrorGetHypervApi == nRet)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == nRet)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nRet)
                 {
                     nRet = 0;
                 }
@@ -786,7 +786,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             try
             {
@@ -900,11 +900,11 @@ namespace Hypvmng
             int nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (nRet > 0)
             {
-                if (4 == nRet)
+                if (ErrorCodes.ErrorGetHypervApi == nRet)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == nRet)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nRet)
                 {
                     nRet = 0;
                 }
@@ -917,7 +917,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             // Enumerate all of the network switches.

@@ -142,15 +142,15 @@ namespace Hypvmng
                             {
                                 ManagementObject obj1 = null;
                                 ManagementObject obj2 = null;
-                                obj1 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj1["GroupComponent"].ToString().ToString()), null);
-                                obj2 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj1["PartComponent"].ToString().ToString()), null);
+                                obj1 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj1["GroupComponent"].ToString()), null);
+                                obj2 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj1["PartComponent"].ToString()), null);
 
                                 foreach (ManagementObject MObj2 in MOC2)
                                 {
                                     ManagementObject fobj1 = null;
                                     ManagementObject fobj2 = null;
-                                    fobj1 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj2["GroupComponent"].ToString().ToString()), null);
-                                    fobj2 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj2["PartComponent"].ToString().ToString()), null);
+                                    fobj1 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj2["GroupComponent"].ToString()), null);
+                                    fobj2 = new ManagementObject(m_globalVars.m_ClusterScope, new ManagementPath(MObj2["PartComponent"].ToString()), null);
 
                                     if (fobj2.Path.ToString().Equals(obj2.Path.ToString(), StringComparison.InvariantCultureIgnoreCase))
                                     {
@@ -312,7 +312,7 @@ namespace Hypvmng
 
                     ManagementObjectCollection mngStAllocDataComps = null;
 
-                    if (1 == m_globalVars.wmiType)
+                    if (wmiSystemClassV1 == m_globalVars.wmiType)
                     {
                         try
                         {
@@ -320,7 +320,7 @@ namespace Hypvmng
                         }
                         catch (Exception) { }
                     }
-                    if (2 == m_globalVars.wmiType)
+                    if (wmiSystemClassV2 == m_globalVars.wmiType)
                     {
                         mngStAllocDataComps = fmsMgmt.GetRelated("MSVM_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null, null, null, false, null);
                     }
@@ -339,7 +339,7 @@ namespace Hypvmng
                                 sw.WriteLine("<hyperv_version>1</hyperv_version>");
                             }
                             sw.WriteLine("\r\n<VirtualSystemSettingData>");
-                            if (1 == m_globalVars.wmiType)
+                            if (wmiSystemClassV1 == m_globalVars.wmiType)
                             {
                                 strClusterVolumePath = mngStAllocData["ExternalDataRoot"].ToString();
                             }
@@ -369,13 +369,13 @@ namespace Hypvmng
 
                                 //Pos 0
                                 ManagementObject mDisks = null;
-                                if (2 == m_globalVars.wmiType)
+                                if (wmiSystemClassV2 == m_globalVars.wmiType)
                                 {
-                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, 5, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
+                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, ResourceType.IDE, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
                                 }
                                 else
                                 {
-                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, 5, @"Microsoft Emulated IDE Controller", "", "0", true);
+                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, ResourceType.IDE, @"Microsoft Emulated IDE Controller", "", "0", true);
                                 }
                                 if (mDisks != null)
                                 {
@@ -385,13 +385,13 @@ namespace Hypvmng
                                     sw.WriteLine("</IDE_CONTROLER_0>");
                                 }
                                 //Pos 1
-                                if (2 == m_globalVars.wmiType)
+                                if (wmiSystemClassV2 == m_globalVars.wmiType)
                                 {
-                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, 5, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
+                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, ResourceType.IDE, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
                                 }
                                 else
                                 {
-                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, 5, @"Microsoft Emulated IDE Controller", "", "1", true);
+                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, ResourceType.IDE, @"Microsoft Emulated IDE Controller", "", "1", true);
                                 }
                                 if (mDisks != null)
                                 {
@@ -404,13 +404,13 @@ namespace Hypvmng
                                 //Write out parallelSCSIHBA2_0-3
                                 for (int iChannel = 0; iChannel < 4; iChannel++)
                                 {
-                                    if (2 == m_globalVars.wmiType)
+                                    if (wmiSystemClassV2 == m_globalVars.wmiType)
                                     {
-                                        mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, 6, @"Microsoft:Hyper-V:Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
+                                        mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, ResourceType.ParallelSCSIHba, @"Microsoft:Hyper-V:Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
                                     }
                                     else
                                     {
-                                        mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, 6, @"Microsoft Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
+                                        mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVmSetting, ResourceType.ParallelSCSIHba, @"Microsoft Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
                                     }
                                     if (mDisks != null)
                                     {
@@ -490,7 +490,7 @@ namespace Hypvmng
 
                         if (snapShotInstanceIds.Contains(mngVirtualSystemSnapshot["InstanceId"].ToString()) == false)
                         {
-                            if ((1 == m_globalVars.wmiType) && mngVirtualSystemSnapshot["SettingType"].ToString().Equals("3"))
+                            if ((wmiSystemClassV1 == m_globalVars.wmiType) && mngVirtualSystemSnapshot["SettingType"].ToString().Equals("3"))
                             {
                                 sw.WriteLine("\r\n<currentPoint>");
                                 WriteOutProps(ref sw, ref propColl);
@@ -510,7 +510,7 @@ namespace Hypvmng
                             int iVirtualDiskNum2 = 0;
 
                             //if WMI version 1
-                            if (1 == m_globalVars.wmiType)
+                            if (wmiSystemClassV1 == m_globalVars.wmiType)
                             {
                                 ManagementObjectCollection mngVirtualSystemSettingDatas = mngVirtualSystemSnapshot.GetRelated("Msvm_ResourceAllocationSettingData", "", null, null, null, null, false, null);
 
@@ -540,13 +540,13 @@ namespace Hypvmng
 
                             /* Pos 0 */
                             ManagementObject mDisks = null;
-                            if (2 == m_globalVars.wmiType)
+                            if (wmiSystemClassV2 == m_globalVars.wmiType)
                             {
-                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, 5, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
+                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, ResourceType.IDE, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
                             }
                             else
                             {
-                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, 5, @"Microsoft Emulated IDE Controller", "", "0", true);
+                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, ResourceType.IDE, @"Microsoft Emulated IDE Controller", "", "0", true);
                             }
                             if (mDisks != null)
                             {
@@ -556,13 +556,13 @@ namespace Hypvmng
                                 sw.WriteLine("</IDE_CONTROLER_0>");
                             }
                             /* Pos 1 */
-                            if (2 == m_globalVars.wmiType)
+                            if (wmiSystemClassV2 == m_globalVars.wmiType)
                             {
-                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, 5, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
+                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, ResourceType.IDE, @"Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
                             }
                             else
                             {
-                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, 5, @"Microsoft Emulated IDE Controller", "", "1", true);
+                                mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, ResourceType.IDE, @"Microsoft Emulated IDE Controller", "", "1", true);
                             }
                             if (mDisks != null)
                             {
@@ -575,13 +575,13 @@ namespace Hypvmng
                             //Write out parallelSCSIHBA2_0-3
                             for (int iChannel = 0; iChannel < 4; iChannel++)
                             {
-                                if (2 == m_globalVars.wmiType)
+                                if (wmiSystemClassV2 == m_globalVars.wmiType)
                                 {
-                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, 6, @"Microsoft:Hyper-V:Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
+                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, ResourceType.ParallelSCSIHba, @"Microsoft:Hyper-V:Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
                                 }
                                 else
                                 {
-                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, 6, @"Microsoft Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
+                                    mDisks = Utility.GetResourceAllocationsettingDataMsd(mngVirtualSystemSnapshot, ResourceType.ParallelSCSIHba, @"Microsoft Synthetic SCSI Controller", "", String.Format("{0}", iChannel), false);
                                 }
                                 if (mDisks != null)
                                 {
@@ -816,11 +816,11 @@ namespace Hypvmng
             bWriteLog = false;
             if (iReturnValue > 0)
             {
-                if (4 == iReturnValue)
+                if (ErrorCodes.ErrorGetHypervApi == iReturnValue)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == iReturnValue)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == iReturnValue)
                 {   
                     iReturnValue = 0;
                 }
@@ -834,7 +834,7 @@ namespace Hypvmng
             
             if (m_globalVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             System.Threading.Thread.Sleep(100);
 

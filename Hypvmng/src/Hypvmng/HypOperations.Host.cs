@@ -24,11 +24,11 @@ namespace Hypvmng
             nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUserName, strPassword, false);
             if (0 < nRet)
             {
-                if (nRet == 4)
+                if (nRet == ErrorCodes.ErrorGetHypervApi)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
-                if (nRet == 100)
+                if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
                 {
                     nRet = 0;
                 }
@@ -41,7 +41,7 @@ namespace Hypvmng
             GlobalVars gvNetwork = SessionManager.FindSession(strTargetMachine);
             if (gvNetwork == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             string queryStr = "select * from win32_share";
@@ -89,11 +89,11 @@ namespace Hypvmng
             int nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUserName, strPassword, false);
             if (0 < nRet)
             {
-                if (nRet == 4)
+                if (nRet == ErrorCodes.ErrorGetHypervApi)
                 {
                     return null;
                 }
-                if (nRet == 100)
+                if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
                 {
                     nRet = 0;
                 }
@@ -145,11 +145,11 @@ namespace Hypvmng
             nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUserName, strPassword, false);
             if (0 < nRet)
             {
-                if (nRet == 4)
+                if (nRet == ErrorCodes.ErrorGetHypervApi)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
-                if (nRet == 100)
+                if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
                 {
                     nRet = 0;
                 }
@@ -162,12 +162,12 @@ namespace Hypvmng
             GlobalVars gvClusterInfor = SessionManager.FindSession(strTargetMachine);
             if (gvClusterInfor == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             if (gvClusterInfor.m_ClusterScope == null || !gvClusterInfor.m_ClusterScope.IsConnected)
             {
-                return 19;
+                return ErrorCodes.ErrorNotInCluster;
             }
 
             // get basic information of the cluster
@@ -287,11 +287,11 @@ namespace Hypvmng
             nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUserName, strPassword, true);
             if (0 < nRet)
             {
-                if (nRet == 4)
+                if (nRet == ErrorCodes.ErrorGetHypervApi)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
-                if (nRet == 100)
+                if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
                 {
                     nRet = 0;
                 }
@@ -304,7 +304,7 @@ namespace Hypvmng
             GlobalVars gvSystemInformation = SessionManager.FindSession(strTargetMachine);
             if (gvSystemInformation == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             Logger.WriteLogLine("GetEthernetSwitchs");
@@ -369,7 +369,7 @@ namespace Hypvmng
 
                 try
                 {
-                    if (gvSystemInformation.wmiType == 1)
+                    if (gvSystemInformation.wmiType == wmiSystemClassV1)
                     {
                         bIsHypervisor = true;
                     }
@@ -539,7 +539,7 @@ namespace Hypvmng
                 Logger.WriteLogLine("EXCEPTION : HypOperations::GetSystemInformation");
                 Logger.WriteLogLine(excpt.Message);
 
-                nRet = 16;
+                nRet = ErrorCodes.ErrorGeneralException;
             }
 
             Logger.WriteLogLine("End HypOperations::GetSystemInformation");
@@ -551,7 +551,7 @@ namespace Hypvmng
             ManagementObjectCollection moRet = null;
             string query1 = "";
             query1 = "select * from Msvm_VirtualEthernetSwitch";
-            if (gvEtherNet.wmiType == 1)
+            if (gvEtherNet.wmiType == wmiSystemClassV1)
             {
                 query1 = "select * from Msvm_VirtualSwitch";
             }
@@ -614,13 +614,13 @@ namespace Hypvmng
             {
                 gbVars.m_CimV2Scope = new ManagementScope(strWmiNameSpace, conn);
                 gbVars.m_CimV2Scope.Connect();
-                gbVars.wmiType = 2;
+                gbVars.wmiType = wmiSystemClassV2;
             }
             catch (System.Exception excpt)
             {
                 Logger.WriteLogLine("1st failed to connect to [" + strWmiNameSpace + "]");
                 Logger.WriteLogLine("1st details..." + excpt.Message);
-                return 28;
+                return ErrorCodes.ErrorConnectRootScope;
             }
             return 0; 
         }
@@ -695,7 +695,7 @@ namespace Hypvmng
             {
                 gbVars.m_MngScope = new ManagementScope(strWmiNameSpace, conn);
                 gbVars.m_MngScope.Connect();
-                gbVars.wmiType = 2;
+                gbVars.wmiType = wmiSystemClassV2;
                 bSuccess = true;
             }
             catch (System.Exception excpt)
@@ -725,7 +725,7 @@ namespace Hypvmng
                     }
 
                     gbVars.m_MngScope.Connect();
-                    gbVars.wmiType = 1;
+                    gbVars.wmiType = wmiSystemClassV1;
                     bSuccess = true;
                 }
                 catch (System.Exception excpt)
@@ -749,7 +749,7 @@ namespace Hypvmng
                     {
                         gbVars.m_MngScope = new ManagementScope(strWmiNameSpace, conn);
                         gbVars.m_MngScope.Connect();
-                        gbVars.wmiType = 2;
+                        gbVars.wmiType = wmiSystemClassV2;
                         bSuccess = true;
                     }
                     catch (System.Exception excpt)
@@ -774,7 +774,7 @@ namespace Hypvmng
                     {
                         gbVars.m_MngScope = new ManagementScope(strWmiNameSpace, conn);
                         gbVars.m_MngScope.Connect();
-                        gbVars.wmiType = 1;
+                        gbVars.wmiType = wmiSystemClassV1;
                         bSuccess = true;
                     }
                     catch (System.Exception excpt)
@@ -795,7 +795,7 @@ namespace Hypvmng
                 {
                     Logger.WriteLogLine("Connection failed, return failure.");
                 }
-                return 4;
+                return ErrorCodes.ErrorGetHypervApi;
             } else
             {
                 try
@@ -845,7 +845,7 @@ namespace Hypvmng
                     gbVars.m_KvpExchangeDataItem = new ManagementClass(
                         gbVars.m_MngScope, new ManagementPath("Msvm_KvpExchangeDataItem"), null);
 
-                    if (2 == gbVars.wmiType)
+                    if (wmiSystemClassV2 == gbVars.wmiType)
                     {
                         gbVars.m_virtualSystemSnapshotService = Utility.GetServiceObject(gbVars.m_MngScope, "Msvm_VirtualSystemSnapshotService");
                         if (gbVars.m_virtualSystemSnapshotService == null)
@@ -875,7 +875,7 @@ namespace Hypvmng
                 catch (System.Exception excpt)
                 {
                     Logger.WriteLogLine("Connection exception: " + excpt.Message);
-                    nRet = 14;
+                    nRet = ErrorCodes.ErrorConnection;
                 }
             }
 
@@ -898,7 +898,7 @@ namespace Hypvmng
                 strWmiNameSpaceCluster = string.Format("\\\\{0}\\root\\HyperVCluster\\V2", strTargetMachine);
                 gbVars.m_hypvClusterv2 = new ManagementScope(strWmiNameSpaceCluster, conn);
                 gbVars.m_hypvClusterv2.Connect();
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     gbVars.m_virtualSystemSnapshotServiceHyp = Utility.GetServiceObject(gbVars.m_hypvClusterv2, "Msvm_VirtualSystemSnapshotService");
 
@@ -989,7 +989,7 @@ namespace Hypvmng
             strConn[0] = strPDisk;
             
             mObjSetting["ResourceType"] = n16ResourceType;
-            if (gbVars.wmiType == 1)
+            if (gbVars.wmiType == wmiSystemClassV1)
             {
                 mObjSetting["ResourceSubType"] = strResourceSubType;
                 if (isConnection)
@@ -1001,7 +1001,7 @@ namespace Hypvmng
                     mObjSetting["Address"] = strChannel;
                 }
             }
-            if (gbVars.wmiType == 2)
+            if (gbVars.wmiType == wmiSystemClassV2)
             {
                 mObjSetting["ResourceSubType"] = strResourceSubType;
                 if (isConnection)
@@ -1041,13 +1041,13 @@ namespace Hypvmng
         {
             // Set defaults
             ManagementObject mObjSetting = null;
-            if (gbVars.wmiType == 1)
+            if (gbVars.wmiType == wmiSystemClassV1)
             {
                 mObjSetting = Utility.GetResourceAllocationsettingDataDefault(gbVars.m_MngScope,
                 16, "Microsoft Synthetic DVD Drive");
                 mObjSetting["Address"] = strChannel;
             }
-            if (gbVars.wmiType == 2)
+            if (gbVars.wmiType == wmiSystemClassV2)
             {
                 mObjSetting = Utility.GetResourceAllocationsettingDataDefault(gbVars.m_MngScope,
                 16, "Microsoft:Hyper-V:Synthetic DVD Drive");
@@ -1128,11 +1128,11 @@ namespace Hypvmng
         {
             // first looking for the appropriat resource pool
             ObjectQuery query = null;
-            if (gbVars.wmiType == 1)
+            if (gbVars.wmiType == wmiSystemClassV1)
             {
                 query = new ObjectQuery("select * from Msvm_ResourcePool where ResourceType = 10 and Primordial = True");
             }
-            if (gbVars.wmiType == 2)
+            if (gbVars.wmiType == wmiSystemClassV2)
             {
                 query = new ObjectQuery("select * from Msvm_ResourcePool where ResourceType = 33 and Primordial = True");
             }
@@ -1151,7 +1151,7 @@ namespace Hypvmng
             ObjectQuery query = null;
 
             query = new ObjectQuery("select * from Msvm_ResourcePool where ResourceSubType = 'Microsoft:Hyper-V:Synthetic Ethernet Port' and Primordial = True");
-            if (gbVars.wmiType == 1)
+            if (gbVars.wmiType == wmiSystemClassV1)
             {
                 query = new ObjectQuery("select * from Msvm_ResourcePool where ResourceSubType = 'Microsoft Synthetic Ethernet Port' and Primordial = True");
             }

@@ -72,9 +72,9 @@ namespace Hypvmng
             bWriteLog = false;
             if (nReturn > 0)
             {
-                if (nReturn == 4)
-                    return 14;
-                if (nReturn == 100)
+                if (nReturn == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (nReturn == ErrorCodes.ErrorSessionAlreadyExists)
                     nReturn = 0;
                 else
                     return nReturn;
@@ -82,19 +82,19 @@ namespace Hypvmng
             GlobalVars NetWorkItems = SessionManager.FindSession(strTargetMachine);
             if (null == NetWorkItems)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             targetComputer = Utility.GetTargetComputer(strVmName, NetWorkItems.m_MngScope, strIdGuid);
             if (targetComputer == null)
             {
-                return 7;
+                return ErrorCodes.ErrorFindVm;
             }
 
             virtualMachineSettings = Utility.GetVirtualMachineSettings(targetComputer);
             if (virtualMachineSettings == null)
             {
-                return 9;
+                return ErrorCodes.ErrorGetVmSettings;
             }
 
             // Find switch
@@ -114,7 +114,7 @@ namespace Hypvmng
             Random rnd = new Random();
             string strName = String.Format("NetWork Adapter({0})", new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 10).Select(s => s[rnd.Next(s.Length)]).ToArray()));
             
-            if (NetWorkItems.wmiType == 1)
+            if (NetWorkItems.wmiType == wmiSystemClassV1)
             {
                 string strResourceName = foundSwitch == null ? "" : foundSwitch.Path.Path;
                 ethSynthesticAdapter = GetDefaultSyntheticAdapter(NetWorkItems);
@@ -133,7 +133,7 @@ namespace Hypvmng
 
             }
             ManagementObject createdResources = null;
-            if (NetWorkItems.wmiType == 2)
+            if (NetWorkItems.wmiType == wmiSystemClassV2)
             {
                 // create a new network adapter
                 ethSynthesticAdapter = GetDefaultSyntheticAdapter(NetWorkItems);
@@ -153,19 +153,19 @@ namespace Hypvmng
             }
 
             // if the host is creating the resource, create it
-            if ((uint)setResult.Properties["ReturnValue"].Value == 4096 && !Utility.JobCompleted(setResult, NetWorkItems.m_MngScope))
+            if ((uint)setResult.Properties["ReturnValue"].Value == WMI_JOB_STARTED && !Utility.JobCompleted(setResult, NetWorkItems.m_MngScope))
             {
-                nReturn = 10;
+                nReturn = ErrorCodes.ErrorCreateNetworkAdapter;
             }
-            else if ((uint)setResult.Properties["ReturnValue"].Value == 0 || (uint)setResult.Properties["ReturnValue"].Value == 4096)
+            else if ((uint)setResult.Properties["ReturnValue"].Value == 0 || (uint)setResult.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
             {
                 nReturn = 0;
-                if (NetWorkItems.wmiType == 1)
+                if (NetWorkItems.wmiType == wmiSystemClassV1)
                 {
                     string[] resources = (string[])setResult.Properties["NewResources"].Value;
                     createdResources = new ManagementObject(resources[0]);
                 }
-                if (NetWorkItems.wmiType == 2)
+                if (NetWorkItems.wmiType == wmiSystemClassV2)
                 {
                     string[] resources = (string[])setResult.Properties["ResultingResourceSettings"].Value;
                     createdResources = new ManagementObject(resources[0]);
@@ -173,7 +173,7 @@ namespace Hypvmng
             }
             else
             {
-                nReturn = 10;
+                nReturn = ErrorCodes.ErrorCreateNetworkAdapter;
             }
 
             if (foundSwitch != null)
@@ -192,7 +192,7 @@ namespace Hypvmng
                         // connect the adapter to the specified network
                         ManagementObject newPort = GetDefaultEthernetPortAllocationSettingData(NetWorkItems);
                         ManagementBaseObject setfinalResult = null;
-                        if (NetWorkItems.wmiType == 1)
+                        if (NetWorkItems.wmiType == wmiSystemClassV1)
                         {
                             newPort["Connection"] = new string[] { foundSwitch.Path.Path };
 
@@ -201,7 +201,7 @@ namespace Hypvmng
                             changeParams["ResourcesettingData"] = new string[] { newPort.GetText(TextFormat.WmiDtd20) };
                             setfinalResult = NetWorkItems.m_virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", changeParams, null);
                         }
-                        if (NetWorkItems.wmiType == 2)
+                        if (NetWorkItems.wmiType == wmiSystemClassV2)
                         {
                             newPort["Parent"] = createdResources.Path.Path;
                             newPort["HostResource"] = new string[] { foundSwitch.Path.Path };
@@ -212,11 +212,11 @@ namespace Hypvmng
                             setfinalResult = NetWorkItems.m_virtualSystemService.InvokeMethod("AddResourceSettings", changeParams, null);
                         }
                         uint ulTest = (uint)setfinalResult.Properties["ReturnValue"].Value;
-                        if ((uint)setfinalResult.Properties["ReturnValue"].Value == 4096)
+                        if ((uint)setfinalResult.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
                         {
                             if (!Utility.JobCompleted(setfinalResult, NetWorkItems.m_MngScope))
                             {
-                                nReturn = 10;
+                                nReturn = ErrorCodes.ErrorCreateNetworkAdapter;
                             }
                         }
                         else if ((uint)setfinalResult.Properties["ReturnValue"].Value == 0)
@@ -225,7 +225,7 @@ namespace Hypvmng
                         }
                         else
                         {
-                            nReturn = 10;
+                            nReturn = ErrorCodes.ErrorCreateNetworkAdapter;
                         }
                     }
                 }
@@ -303,9 +303,9 @@ namespace Hypvmng
             int nReturn = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (nReturn > 0)
             {
-                if (nReturn == 4)
-                    return 14;
-                if (nReturn == 100)
+                if (nReturn == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (nReturn == ErrorCodes.ErrorSessionAlreadyExists)
                     nReturn = 0;
                 else
                     return nReturn;
@@ -313,7 +313,7 @@ namespace Hypvmng
             GlobalVars ServiceItems = SessionManager.FindSession(strTargetMachine);
             if (null == ServiceItems)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             
             string strQuery = "Select * From Win32_OperatingSystem";
@@ -351,7 +351,7 @@ namespace Hypvmng
                 if ((uint)returnValue.Properties["ReturnValue"].Value != 0)
                 {
                     Logger.WriteLogLine("ShutRestOperation error:"+returnValue.Properties["ReturnValue"].Value.ToString());
-                    nReturn = 29;
+                    nReturn = ErrorCodes.ErrorShutdownRestart;
                 }
             }
             catch (Exception e)
@@ -370,9 +370,9 @@ namespace Hypvmng
             int nReturn = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (nReturn > 0)
             {
-                if (nReturn == 4)
-                    return 14;
-                if (nReturn == 100)
+                if (nReturn == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (nReturn == ErrorCodes.ErrorSessionAlreadyExists)
                     nReturn = 0;
                 else
                     return nReturn;
@@ -380,7 +380,7 @@ namespace Hypvmng
             GlobalVars ServiceItems = SessionManager.FindSession(strTargetMachine);
             if (null == ServiceItems)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
 
@@ -429,7 +429,7 @@ namespace Hypvmng
                         if (mo["State"].ToString().Equals("Running", StringComparison.InvariantCultureIgnoreCase))
                         {
                             //Service already at target state:
-                            return 25;
+                            return ErrorCodes.ErrorServiceAlreadyStarted;
                         }
                         returnValue = mo.InvokeMethod("StartService", null, null);
                     }
@@ -440,7 +440,7 @@ namespace Hypvmng
                         if (mo["State"].ToString().Equals("Stopped", StringComparison.InvariantCultureIgnoreCase))
                         {
                             //Service already at target state:
-                            return 26;
+                            return ErrorCodes.ErrorServiceAlreadyStopped;
                         }
                         returnValue = mo.InvokeMethod("StopService", null, null);
                     }
@@ -462,7 +462,7 @@ namespace Hypvmng
                                 nCnt++;
                                 if (nCnt == 10)
                                 {
-                                    nReturn = 27;
+                                    nReturn = ErrorCodes.ErrorServiceOperation;
                                     Logger.WriteLogLine("The stop operation timed out");
                                     break;
                                 }
@@ -493,7 +493,7 @@ namespace Hypvmng
                                 nCnt++;
                                 if (nCnt == 10)
                                 {
-                                    nReturn = 27;
+                                    nReturn = ErrorCodes.ErrorServiceOperation;
                                     Logger.WriteLogLine("The stop operation timed out");
                                     break;
                                 }
@@ -512,7 +512,7 @@ namespace Hypvmng
                             nCnt++;
                             if (nCnt == 10)
                             {
-                                nReturn = 27;
+                                nReturn = ErrorCodes.ErrorServiceOperation;
                                 Logger.WriteLogLine("The start operation timed out");
                                 break;
                             }
@@ -521,7 +521,7 @@ namespace Hypvmng
                     else
                     {
                         Logger.WriteLogLine("operation returned error:" + returnValue.Properties["ReturnValue"].Value);
-                        nReturn = 27;
+                        nReturn = ErrorCodes.ErrorServiceOperation;
                     }
                     break;
                 }
@@ -529,7 +529,7 @@ namespace Hypvmng
             catch (Exception e)
             {
                 Logger.WriteLogLine("Service operation exception:" + e.ToString());
-                return 27;
+                return ErrorCodes.ErrorServiceOperation;
             }
             return nReturn;
         }
@@ -550,10 +550,10 @@ namespace Hypvmng
 
             virtualMachineSettings = Utility.GetVirtualMachineSettings(virtualMachine);
 
-            if (gbVars.wmiType == 1)
+            if (gbVars.wmiType == wmiSystemClassV1)
             {
                 Logger.WriteLogLine("Calling AddVirtualSystemResources");
-                ginstance = Utility.GetResourceAllocationSettingData(gbVars.m_MngScope, 6/*ResourceType.Controller*/,
+                ginstance = Utility.GetResourceAllocationSettingData(gbVars.m_MngScope, ResourceType.ParallelSCSIHba,
                   "Microsoft Synthetic SCSI Controller", "");
                 
                 inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
@@ -564,10 +564,10 @@ namespace Hypvmng
             
             }
 
-            if (gbVars.wmiType == 2)
+            if (gbVars.wmiType == wmiSystemClassV2)
             {
                 Logger.WriteLogLine("Get GetResourceAllocationSettingData");
-                ginstance = Utility.GetResourceAllocationSettingData(gbVars.m_MngScope, 6/*ResourceType.Controller*/,
+                ginstance = Utility.GetResourceAllocationSettingData(gbVars.m_MngScope, ResourceType.ParallelSCSIHba,
                   "Microsoft:Hyper-V:Synthetic SCSI Controller", "");
 
                 Logger.WriteLogLine("Get AddResourceSettings method");
@@ -580,12 +580,12 @@ namespace Hypvmng
                 Logger.WriteLogLine("Call AddResourceSettings");
                 returnValue = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
             }
-            if ((uint)returnValue.Properties["ReturnValue"].Value == 4096)
+            if ((uint)returnValue.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
             {
                 // If the job started successfully then wait for it to complete.
                 if (!Utility.JobCompleted(returnValue, gbVars.m_MngScope))
                 {
-                    nReturn = 6;
+                    nReturn = ErrorCodes.ErrorCreateSCSICtrl;
                 }
            }
            else if ((uint)returnValue.Properties["ReturnValue"].Value == 0)
@@ -594,7 +594,7 @@ namespace Hypvmng
            }
            else
            {
-                nReturn = 6;
+                nReturn = ErrorCodes.ErrorCreateSCSICtrl;
            }
 
             // cleanup
@@ -669,9 +669,9 @@ namespace Hypvmng
             retVal = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (retVal > 0)
             {
-                if (retVal == 4)
-                    return 14;
-                if (retVal == 100)
+                if (retVal == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (retVal == ErrorCodes.ErrorSessionAlreadyExists)
                     retVal = 0;
                 else
                     return retVal;
@@ -679,7 +679,7 @@ namespace Hypvmng
             GlobalVars bootSet = SessionManager.FindSession(strTargetMachine);
             if (null == bootSet)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             ManagementObject targetComputer = Utility.GetTargetComputer(inStrVmName,
@@ -715,9 +715,9 @@ namespace Hypvmng
             retVal = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (retVal > 0)
             {
-                if (retVal == 4)
-                    return 14;
-                if (retVal == 100)
+                if (retVal == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (retVal == ErrorCodes.ErrorSessionAlreadyExists)
                     retVal = 0;
                 else
                     return retVal;
@@ -725,31 +725,31 @@ namespace Hypvmng
             GlobalVars bootSet = SessionManager.FindSession(strTargetMachine);
             if (null == bootSet)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             ManagementObject targetComputer = Utility.GetTargetComputer(inStrVmName,
                 bootSet.m_MngScope, inStrIdGuid);
             if (targetComputer == null)
             {
-                retVal = 7;
+                retVal = ErrorCodes.ErrorFindVm;
             }
             else
             {
-                if (bootSet.wmiType == 1)
+                if (bootSet.wmiType == wmiSystemClassV1)
                 {
                     inParams = bootSet.m_virtualSystemService.GetMethodParameters("RequestStateChange");
                     inParams["RequestedState"] = nNewState;
                     returnValue = targetComputer.InvokeMethod("RequestStateChange", inParams, null);
                 }
-                if (bootSet.wmiType == 2)
+                if (bootSet.wmiType == wmiSystemClassV2)
                 {
                     inParams = bootSet.m_virtualSystemService.GetMethodParameters("RequestStateChange");
                     inParams["RequestedState"] = nNewState;
 
                     returnValue = targetComputer.InvokeMethod("RequestStateChange", inParams, null);
                 }
-                if ((uint)returnValue.Properties["ReturnValue"].Value == 4096)
+                if ((uint)returnValue.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
                 {
                     if (Utility.JobCompleted(returnValue, bootSet.m_MngScope))
                     {
@@ -757,7 +757,7 @@ namespace Hypvmng
                     }
                     else
                     {
-                        retVal = 11;
+                        retVal = ErrorCodes.ErrorChangeState;
                     }
                 }
                 else if ((uint)returnValue.Properties["ReturnValue"].Value == 0)
@@ -766,7 +766,7 @@ namespace Hypvmng
                 }
                 else
                 {
-                    retVal = 11;
+                    retVal = ErrorCodes.ErrorChangeState;
                 }
             }
             // cleanup
@@ -823,9 +823,9 @@ namespace Hypvmng
             retVal = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (retVal > 0)
             {
-                if (retVal == 4)
-                    return 14;
-                if (retVal == 100)
+                if (retVal == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (retVal == ErrorCodes.ErrorSessionAlreadyExists)
                     retVal = 0;
                 else
                     return retVal;
@@ -833,14 +833,14 @@ namespace Hypvmng
             GlobalVars NetWorkItems = SessionManager.FindSession(strTargetMachine);
             if (null == NetWorkItems)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             ManagementObject virtualMachine = Utility.GetTargetComputer(inStrVmName,
                 NetWorkItems.m_MngScope, inStrIdGuid);
             if (virtualMachine == null)
             {
-                return 7;
+                return ErrorCodes.ErrorFindVm;
             }
             ManagementObject kvpSettings = Utility.GetFirstObjectFromCollection(
                 Utility.GetVirtualMachineSettings(virtualMachine).GetRelated("Msvm_KvpExchangeComponentSettingData"), false);
@@ -868,9 +868,9 @@ namespace Hypvmng
             int retVal = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (retVal > 0)
             {
-                if (retVal == 4)
-                    return 14;
-                if (retVal == 100)
+                if (retVal == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (retVal == ErrorCodes.ErrorSessionAlreadyExists)
                     retVal = 0;
                 else
                     return retVal;
@@ -878,7 +878,7 @@ namespace Hypvmng
             GlobalVars NetWorkItems = SessionManager.FindSession(strTargetMachine);
             if (null == NetWorkItems)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
 
@@ -887,7 +887,7 @@ namespace Hypvmng
                 NetWorkItems.m_MngScope, inStrIdGuid);
             if (virtualMachine == null)
             {
-                retVal = 7;
+                retVal = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -899,7 +899,7 @@ namespace Hypvmng
 
                 dataItems[0] = guestExchangeItem.GetText(TextFormat.WmiDtd20);
 
-                if (NetWorkItems.wmiType == 1)
+                if (NetWorkItems.wmiType == wmiSystemClassV1)
                 {
                     inParams = NetWorkItems.m_hostInstance.GetMethodParameters("AddKvpItems");
                     inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -907,7 +907,7 @@ namespace Hypvmng
 
                     returnValue = NetWorkItems.m_hostInstance.InvokeMethod("AddKvpItems", inParams, null);
                 }
-                if (NetWorkItems.wmiType == 2)
+                if (NetWorkItems.wmiType == wmiSystemClassV2)
                 {
                     inParams = NetWorkItems.m_hostInstance.GetMethodParameters("AddKvpItems");
                     inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -915,7 +915,7 @@ namespace Hypvmng
 
                     returnValue = NetWorkItems.m_hostInstance.InvokeMethod("AddKvpItems", inParams, null);
                 }
-                if ((uint)returnValue.Properties["ReturnValue"].Value == 4096)
+                if ((uint)returnValue.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
                 {
                     // If the job started successfully then wait for it to complete.
                     if (Utility.JobCompleted(returnValue, NetWorkItems.m_MngScope))
@@ -958,9 +958,9 @@ namespace Hypvmng
             int retVal = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (retVal > 0)
             {
-                if (retVal == 4)
-                    return 14;
-                if (retVal == 100)
+                if (retVal == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (retVal == ErrorCodes.ErrorSessionAlreadyExists)
                     retVal = 0;
                 else
                     return retVal;
@@ -968,7 +968,7 @@ namespace Hypvmng
             GlobalVars NetWorkItems = SessionManager.FindSession(strTargetMachine);
             if (null == NetWorkItems)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
 
@@ -977,7 +977,7 @@ namespace Hypvmng
                 NetWorkItems.m_MngScope, inStrIdGuid);
             if (virtualMachine == null)
             {
-                retVal = 7;
+                retVal = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -989,7 +989,7 @@ namespace Hypvmng
 
                 dataItems[0] = guestExchangeItem.GetText(TextFormat.WmiDtd20);
 
-                if (NetWorkItems.wmiType == 1)
+                if (NetWorkItems.wmiType == wmiSystemClassV1)
                 {
                     inParams = NetWorkItems.m_hostInstance.GetMethodParameters("AddKvpItems");
                     inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -997,7 +997,7 @@ namespace Hypvmng
 
                     returnValue = NetWorkItems.m_hostInstance.InvokeMethod("AddKvpItems", inParams, null);
                 }
-                if (NetWorkItems.wmiType == 2)
+                if (NetWorkItems.wmiType == wmiSystemClassV2)
                 {
                     inParams = NetWorkItems.m_hostInstance.GetMethodParameters("AddKvpItems");
                     inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -1005,7 +1005,7 @@ namespace Hypvmng
 
                     returnValue = NetWorkItems.m_hostInstance.InvokeMethod("AddKvpItems", inParams, null);
                 }
-                if ((uint)returnValue.Properties["ReturnValue"].Value == 4096)
+                if ((uint)returnValue.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
                 {
                     // If the job started successfully then wait for it to complete.
                     if (Utility.JobCompleted(returnValue, NetWorkItems.m_MngScope))
@@ -1049,9 +1049,9 @@ namespace Hypvmng
             retVal = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
             if (retVal > 0)
             {
-                if (retVal == 4)
-                    return 14;
-                if (retVal == 100)
+                if (retVal == ErrorCodes.ErrorGetHypervApi)
+                    return ErrorCodes.ErrorConnection;
+                if (retVal == ErrorCodes.ErrorSessionAlreadyExists)
                     retVal = 0;
                 else
                     return retVal;
@@ -1059,31 +1059,31 @@ namespace Hypvmng
             GlobalVars bootSet = SessionManager.FindSession(strTargetMachine);
             if (null == bootSet)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             ManagementObject targetComputer = Utility.GetTargetComputer(inStrVmName,
                 bootSet.m_MngScope, inStrIdGuid);
             if (targetComputer == null)
             {
-                retVal = 7;
+                retVal = ErrorCodes.ErrorFindVm;
             }
             else
             {               
-                if (bootSet.wmiType == 1)
+                if (bootSet.wmiType == wmiSystemClassV1)
                 {
                     inParams = bootSet.m_virtualSystemService.GetMethodParameters("DestroyVirtualSystem");
                     inParams["ComputerSystem"] = targetComputer.Path.Path;
                     returnValue = bootSet.m_virtualSystemService.InvokeMethod("DestroyVirtualSystem", inParams, null);
                 }
-                if (bootSet.wmiType == 2)
+                if (bootSet.wmiType == wmiSystemClassV2)
                 {
                     inParams = bootSet.m_virtualSystemService.GetMethodParameters("DestroySystem");
                     inParams["AffectedSystem"] = targetComputer.Path.Path;
                     returnValue = bootSet.m_virtualSystemService.InvokeMethod("DestroySystem", inParams, null);
                 }
                 
-                if ((uint)returnValue.Properties["ReturnValue"].Value == 4096)
+                if ((uint)returnValue.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
                 {
                     // If the job started successfully then wait for it to complete.
                     if (Utility.JobCompleted(returnValue, bootSet.m_MngScope))

@@ -54,7 +54,7 @@ namespace Hypvmng
 			strFilePathChild=strFilePathChildCopy;
 
 
-            if (1 == gbTarget.wmiType)
+            if (wmiSystemClassV1 == gbTarget.wmiType)
             {
                 Logger.WriteLogLine("Calling  ReconnectParentVirtualHardDisk");
                 //get the pointer to the method to be executed
@@ -63,7 +63,7 @@ namespace Hypvmng
                 inParams["ParentPath"] = strFileParentPath;
                 outParams = gbTarget.m_imageManagementSystemService.InvokeMethod("ReconnectParentVirtualHardDisk", inParams, null);
             }
-            if (2 == gbTarget.wmiType)
+            if (wmiSystemClassV2 == gbTarget.wmiType)
             {
                 Logger.WriteLogLine("Calling  SetParentVirtualHardDisk");
                 //get the pointer to the method to be executed
@@ -74,17 +74,17 @@ namespace Hypvmng
                 outParams = gbTarget.m_imageManagementSystemService.InvokeMethod("SetParentVirtualHardDisk", inParams, null);
             }
 
-			if ((UInt32)outParams["ReturnValue"] == (UInt32)4096) //Need to check Job status
+			if ((UInt32)outParams["ReturnValue"] == WMI_JOB_STARTED) //Need to check Job status
 			{
                 if (!Utility.JobCompleted(outParams, gbTarget.m_MngScope))
-                    nResult = 24;
+                    nResult = ErrorCodes.ErrorSetParentVhdFailed;
 			}
 			else
 			{
-				if((UInt32)outParams["ReturnValue"] != (UInt32)0) // some error happened
+				if((UInt32)outParams["ReturnValue"] != 0) // some error happened
 				{
 					Logger.WriteLogLine(String.Format("SetParentVirtualHardDisk was not successful: error [{0}].", (UInt32)outParams["ReturnValue"]));
-					nResult = 24; ;
+					nResult = ErrorCodes.ErrorSetParentVhdFailed;
 				}
 
 			}
@@ -106,13 +106,13 @@ namespace Hypvmng
 			nResult = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
 			bWriteLog = false;
 			if (nResult > 0) {
-				if (4 == nResult) 
+				if (ErrorCodes.ErrorGetHypervApi == nResult) 
 				{
-					return 14;
+					return ErrorCodes.ErrorConnection;
 				}
 				else
 				{
-					if (100 == nResult) 
+					if (ErrorCodes.ErrorSessionAlreadyExists == nResult) 
 					{
 						nResult = 0;
 					}
@@ -125,7 +125,7 @@ namespace Hypvmng
 			GlobalVars gbTarget = SessionManager.FindSession(strTargetMachine);
 			if (null == gbTarget)
 			{
-				return 14;
+				return ErrorCodes.ErrorConnection;
 			}
 			Logger.WriteLogLine("CreateVirtualDisk creating objects");
 			Logger.WriteLogLine("strFilePath -"+strFilePath+"\\"+strFileName);
@@ -156,7 +156,7 @@ namespace Hypvmng
 			}
             Thread.Sleep(1000);
 
-            if (1 == gbTarget.wmiType)
+            if (wmiSystemClassV1 == gbTarget.wmiType)
             {
                 if (2 == nType)
                 {
@@ -205,7 +205,7 @@ namespace Hypvmng
                     outParams = gbTarget.m_imageManagementSystemService.InvokeMethod("CreateDifferencingVirtualHardDisk", inParams, null);
                 }
             }
-            if (2 == gbTarget.wmiType)
+            if (wmiSystemClassV2 == gbTarget.wmiType)
             {
                 Logger.WriteLogLine("create Msvm_VirtualHardDiskSettingData");
                 vHDPath = new ManagementPath("Msvm_VirtualHardDiskSettingData");
@@ -261,14 +261,14 @@ namespace Hypvmng
                     inParams["Path"] = strFileParentPath;
                     outParams = gbTarget.m_imageManagementSystemService.InvokeMethod("GetVirtualHardDiskSettingData", inParams, null);
 
-                    if ((UInt32)outParams["ReturnValue"] == (UInt32)4096) //Need to check Job status
+                    if ((UInt32)outParams["ReturnValue"] == WMI_JOB_STARTED) //Need to check Job status
                     {
                         if (!Utility.JobCompleted(outParams, gbTarget.m_MngScope))
-                            nResult = 12;
+                            nResult = ErrorCodes.ErrorCreateVDisk;
                     }
                     else
                     {
-                        if ((UInt32)outParams["ReturnValue"] == (UInt32)0)
+                        if ((UInt32)outParams["ReturnValue"] == 0)
                         {
                             PropertyDataCollection parentProperties = outParams.Properties;
                             PrintProps(ref parentProperties);
@@ -332,7 +332,7 @@ namespace Hypvmng
                         else // some error happened
                         {
                             Logger.WriteLogLine(String.Format("CreateVirtualHardDisk was not successful: error [{0}].", (UInt32)outParams["ReturnValue"]));
-                            nResult = 12; ;
+                            nResult = ErrorCodes.ErrorCreateVDisk;
                         }
                     }
 
@@ -344,21 +344,21 @@ namespace Hypvmng
 
             }
 			Logger.WriteLogLine("Check on CreateVirtualHardDisk progress");
-			if ((UInt32)outParams["ReturnValue"] == (UInt32)4096) //Need to check Job status
+			if ((UInt32)outParams["ReturnValue"] == WMI_JOB_STARTED) //Need to check Job status
 			{
                 if (!Utility.JobCompleted(outParams, gbTarget.m_MngScope))
                 {
                     Logger.WriteLogLine(String.Format("CreateVirtualHardDisk was not successful: error [{0}].", (UInt32)outParams["ReturnValue"]));
                     Logger.WriteLogLine(strFilePath + @"\" + strFileName);
-                    nResult = 12;
+                    nResult = ErrorCodes.ErrorCreateVDisk;
 				}
 			}
 			else
 			{
-				if((UInt32)outParams["ReturnValue"] != (UInt32)0) // some error happened
+				if((UInt32)outParams["ReturnValue"] != 0) // some error happened
 				{
 					Logger.WriteLogLine(String.Format("CreateVirtualHardDisk was not successful: error [{0}].", (UInt32)outParams["ReturnValue"]));
-					nResult = 12; ;
+					nResult = ErrorCodes.ErrorCreateVDisk;
 				}
 
 			}
@@ -393,13 +393,13 @@ namespace Hypvmng
 			int nResult = 0;
 			nResult = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
 			if (nResult > 0) {
-				if (4 == nResult) 
+				if (ErrorCodes.ErrorGetHypervApi == nResult) 
 				{
-					return 14;
+					return ErrorCodes.ErrorConnection;
 				}
 				else
 				{
-					if (100 == nResult) 
+					if (ErrorCodes.ErrorSessionAlreadyExists == nResult) 
 					{
 						nResult = 0;
 					}
@@ -412,13 +412,13 @@ namespace Hypvmng
 			GlobalVars gbTarget = SessionManager.FindSession(strTargetMachine);
 			if (null == gbTarget)
 			{
-				return 14;
+				return ErrorCodes.ErrorConnection;
 			}
 
 			ManagementObject theTargetComputer = Utility.GetTargetComputer(inStrVmName, gbTarget.m_MngScope, inStrIdGuid);
 			if(null == theTargetComputer)
 			{
-				nResult = 7;
+				nResult = ErrorCodes.ErrorFindVm;
 			}
 			else
 			{
@@ -428,20 +428,20 @@ namespace Hypvmng
 				{
 					Logger.WriteLogLine("FIND IDE 0");
 					strCtrlInstanceID = "0";
-                    if (1 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, 5, "Microsoft Emulated IDE Controller", "", strCtrlInstanceID, true);
-                    if (2 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlInstanceID, true);
+                    if (wmiSystemClassV1 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, ResourceType.IDE, "Microsoft Emulated IDE Controller", "", strCtrlInstanceID, true);
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, ResourceType.IDE, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlInstanceID, true);
 				}
 				else
 				if(strContoller.Equals("IDE 1", System.StringComparison.InvariantCultureIgnoreCase))
 				{
 					Logger.WriteLogLine("FIND IDE 1");
 					strCtrlInstanceID = "1";
-                    if (1 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, 5, "Microsoft Emulated IDE Controller", "", strCtrlInstanceID, true);
-                    if (2 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlInstanceID, true);
+                    if (wmiSystemClassV1 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, ResourceType.IDE, "Microsoft Emulated IDE Controller", "", strCtrlInstanceID, true);
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingData(theTargetComputer, ResourceType.IDE, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlInstanceID, true);
 				}
 				else
 				if(strContoller.Equals("SCSI 0", System.StringComparison.InvariantCultureIgnoreCase))
@@ -450,10 +450,10 @@ namespace Hypvmng
 
 					Logger.WriteLogLine("FIND SCSI 0");
 					strCtrlInstanceID = "0";
-                    if (1 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
-                    if (2 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV1 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
 
 				}
 				else
@@ -462,10 +462,10 @@ namespace Hypvmng
                     vmSettings = Utility.GetVirtualMachineSettings(theTargetComputer);
 					Logger.WriteLogLine("FIND SCSI 1");
 					strCtrlInstanceID = "1";
-                    if (1 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
-                    if (2 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV1 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
 				}
 				else
 				if(strContoller.Equals("SCSI 2", System.StringComparison.InvariantCultureIgnoreCase))
@@ -473,10 +473,10 @@ namespace Hypvmng
                     vmSettings = Utility.GetVirtualMachineSettings(theTargetComputer);
 					Logger.WriteLogLine("FIND SCSI 2");
 					strCtrlInstanceID = "2";
-                    if (1 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
-                    if (2 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV1 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
 
 				}
 				else
@@ -486,23 +486,23 @@ namespace Hypvmng
 
 					Logger.WriteLogLine("FIND SCSI 3");
 					strCtrlInstanceID = "3";
-                    if (1 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
-                    if (2 == gbTarget.wmiType)
-                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, 6, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV1 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft Synthetic SCSI Controller", "", strCtrlInstanceID, false);
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
+                        DiskController = Utility.GetResourceAllocationsettingDataMsd(vmSettings, ResourceType.ParallelSCSIHba, "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strCtrlInstanceID, false);
 
 				}
 				else
 				{
 					Logger.WriteLogLine("NO Controller set");
-					nResult = 2;
+					nResult = ErrorCodes.ErrorGetContoller;
 					goto EndofLine;
 				}
 
 				if(null == DiskController)
 				{
 					Logger.WriteLogLine("No Controller found");
-					nResult = 2;
+					nResult = ErrorCodes.ErrorGetContoller;
 				}
 				else
 				{
@@ -512,14 +512,14 @@ namespace Hypvmng
                         phyHardDisk = Utility.GetSystemDisk(nPhyHardDiskNum, gbTarget.m_MngScope);
 						if((null == phyHardDisk))
 						{
-							nResult = 5;
+							nResult = ErrorCodes.ErrorGetPhyDisk;
 							goto EndofLine;
 						}
 					}
 					/*************
 				 * Windows Server 2008 version Add the connection to the disk and the dvd drive
 				 * ***********/
-                    if (1 == gbTarget.wmiType)
+                    if (wmiSystemClassV1 == gbTarget.wmiType)
                     {
                         inParams = gbTarget.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                         if (1000 == nPhyHardDiskNum)
@@ -548,7 +548,7 @@ namespace Hypvmng
                         inParams["TargetSystem"] = theTargetComputer.Path.Path;
                         outParams = gbTarget.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                     }
-                    if (2 == gbTarget.wmiType)
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
                     {
                         Logger.WriteLogLine("Prepare AddResourceSettings");
                         vmSettings = Utility.GetVirtualMachineSettings(theTargetComputer);
@@ -582,36 +582,36 @@ namespace Hypvmng
 
                     }
 
-                    if ((UInt32)outParams["ReturnValue"] == (UInt32)4096 && !Utility.JobCompleted(outParams, gbTarget.m_MngScope)) //Need to check Job status
+                    if ((UInt32)outParams["ReturnValue"] == WMI_JOB_STARTED && !Utility.JobCompleted(outParams, gbTarget.m_MngScope)) //Need to check Job status
                     {
-                        nResult = 3;
+                        nResult = ErrorCodes.ErrorSetPhyDisk;
                     }
                     else
                     {
-                        if ((UInt32)outParams["ReturnValue"] == (UInt32)0 || (UInt32)outParams["ReturnValue"] == (UInt32)4096)
+                        if ((UInt32)outParams["ReturnValue"] == 0 || (UInt32)outParams["ReturnValue"] == WMI_JOB_STARTED)
                         {
                             PropertyDataCollection properties = outParams.Properties;
                             Console.WriteLine("---------------------------------------");
-                            if(1==gbTarget.wmiType)
+                            if(wmiSystemClassV1==gbTarget.wmiType)
                             { 
                                 string[] newResources = (string[])outParams["NewResources"];
                                 newDiskResourceSettings = new ManagementObject(newResources[0]);
                             }
-                            if(2==gbTarget.wmiType)
+                            if(wmiSystemClassV2==gbTarget.wmiType)
                             {
                                 string[] resultingResourceSettings = (string[])outParams["ResultingResourceSettings"];
                                 newDiskResourceSettings = new ManagementObject(resultingResourceSettings[0]);
                             }
                         }
                         else // some error happened
-                            nResult = 3;
+                            nResult = ErrorCodes.ErrorSetPhyDisk;
                     }
 					if(strVirtualDiskFile.Length>0 && 0 == nResult) // was there a filename passed in, add it
 					{
 						//Attach the disk to the controller
 						if(null != inParams)
 							inParams.Dispose();
-                        if (1 == gbTarget.wmiType)
+                        if (wmiSystemClassV1 == gbTarget.wmiType)
                         {
                             inParams = gbTarget.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             if (1000 == nPhyHardDiskNum)
@@ -640,7 +640,7 @@ namespace Hypvmng
                             inParams["TargetSystem"] = theTargetComputer.Path.Path;
                             outParams = gbTarget.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                         }
-                        if (2 == gbTarget.wmiType)
+                        if (wmiSystemClassV2 == gbTarget.wmiType)
                         {
                             Logger.WriteLogLine("Setting up AddResourceSettings, "+strVirtualDiskFile);
                             inParams = gbTarget.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
@@ -651,21 +651,21 @@ namespace Hypvmng
                             outParams = gbTarget.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                         }
 
-                       if ((UInt32)outParams["ReturnValue"] == (UInt32)4096) //Need to check Job status
+                       if ((UInt32)outParams["ReturnValue"] == WMI_JOB_STARTED) //Need to check Job status
 						{
                             if (!Utility.JobCompleted(outParams, gbTarget.m_MngScope))
-								nResult = 3;
+								nResult = ErrorCodes.ErrorSetPhyDisk;
 						}
 						else
 						{
-							if((UInt32)outParams["ReturnValue"] != (UInt32)0) // some error happened
+							if((UInt32)outParams["ReturnValue"] != 0) // some error happened
 							{
-								nResult = 3; ;
+								nResult = ErrorCodes.ErrorSetPhyDisk;
 							}
 
 						}
 					}
-                    if (2 == gbTarget.wmiType)
+                    if (wmiSystemClassV2 == gbTarget.wmiType)
                         SetGeneration2BootOrder(theTargetComputer, gbTarget);
 				}
 			}
@@ -729,13 +729,13 @@ EndofLine:
 
 			nResult = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false);
 			if (nResult > 0) {
-				if (4 == nResult) 
+				if (ErrorCodes.ErrorGetHypervApi == nResult) 
 				{
-					return 14;
+					return ErrorCodes.ErrorConnection;
 				}
 				else
 				{
-					if (100 == nResult) 
+					if (ErrorCodes.ErrorSessionAlreadyExists == nResult) 
 					{
 						nResult = 0;
 					}
@@ -748,13 +748,13 @@ EndofLine:
 			GlobalVars gbTarget = SessionManager.FindSession(strTargetMachine);
 			if (null == gbTarget)
 			{
-				return 14;
+				return ErrorCodes.ErrorConnection;
 			}
 
 			ManagementObject theTargetComputer = Utility.GetTargetComputer(inStrVmName, gbTarget.m_MngScope, inStrIdGuid);
 			if(null == theTargetComputer)
 			{
-				nResult = 7;
+				nResult = ErrorCodes.ErrorFindVm;
 			}
 			else
 			{
@@ -766,13 +766,13 @@ EndofLine:
 				if(nResult <= 0)
 				{
 					if(null == ssettinginst)
-						nResult = 15; // checkpoint  not found
+						nResult = ErrorCodes.ErrorGetCheckpoint; // checkpoint  not found
 
 					else
 					{
 
 
-                        if (1 == gbTarget.wmiType)
+                        if (wmiSystemClassV1 == gbTarget.wmiType)
                         {
                             Logger.WriteLogLine("Calling ApplyVirtualSystemSnapshot");
                             inParams = gbTarget.m_virtualSystemService.GetMethodParameters("ApplyVirtualSystemSnapshot");
@@ -780,7 +780,7 @@ EndofLine:
                             inParams["ComputerSystem"] = theTargetComputer.Path.Path;
                             outParams = gbTarget.m_virtualSystemService.InvokeMethod("ApplyVirtualSystemSnapshot", inParams, null);
                         }
-                        if (2 == gbTarget.wmiType)
+                        if (wmiSystemClassV2 == gbTarget.wmiType)
                         {
                             Logger.WriteLogLine("Calling ApplySnapshot");
                             inParams = gbTarget.m_virtualSystemSnapshotService.GetMethodParameters("ApplySnapshot");
@@ -788,7 +788,7 @@ EndofLine:
                             outParams = gbTarget.m_virtualSystemSnapshotService.InvokeMethod("ApplySnapshot", inParams, null);
                         }
 
-                        if ((UInt32)outParams["ReturnValue"] == (UInt32)4096) //Need to check Job status
+                        if ((UInt32)outParams["ReturnValue"] == WMI_JOB_STARTED) //Need to check Job status
                         {
                             if (!Utility.JobCompleted(outParams, gbTarget.m_MngScope))
                             {
@@ -798,7 +798,7 @@ EndofLine:
                         }
                         else
                         {
-                            if ((UInt32)outParams["ReturnValue"] == (UInt32)0)
+                            if ((UInt32)outParams["ReturnValue"] == 0)
                             {
                                 Logger.WriteLogLine("checkpoint was applied successfully.");
                             }

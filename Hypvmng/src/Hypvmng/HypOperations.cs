@@ -83,11 +83,11 @@ namespace Hypvmng
 
             // wmi SystemClassのバージョンに応じたVM情報ファイル内容を取得する
             // 1 or 2
-            if (1 == wmiType)
+            if (wmiSystemClassV1 == wmiType)
             {
                 path = new ManagementPath("Msvm_VirtualSystemGlobalsettingData");
             }
-            if (2 == wmiType)
+            if (wmiSystemClassV2 == wmiType)
             {
                 path = new ManagementPath("Msvm_VirtualSystemSettingData");
             }

@@ -11,7 +11,7 @@ namespace Hypvmng
 {
     public partial class HypOperations
     {
-        #region const(VM情報ファイル/做ｽ・ｽ・ｽ)
+        #region const(VM情報ファイル)
         /// <summary>
         /// MicrosoftでＶＭを作成する情報クラス名例
         /// </summary>
@@ -32,7 +32,7 @@ namespace Hypvmng
         public const int EC_ERROR_IMPORTDEF_FAILED = ErrorCodes.ErrorImportSystemDef;
         #endregion
 
-        #region private(lockアクセス/做ｽ・ｽ・ｽ-COMPLUSvirtman)
+        #region private(lockアクセス/COMPLUSvirtman)
         /// <summary>
         /// ロック状態
         /// </summary>
@@ -52,7 +52,7 @@ namespace Hypvmng
         }
         #endregion
 
-        #region public static(VM設定情報 取得/做ｽ・ｽ・ｽ-MS/Microsoft事例)
+        #region public static(VM設定情報 取得/MS/Microsoft事例)
         /// <summary>
         /// wmi SystemClassのバージョンに応じたVM情報ファイル内容を取得する
         /// </summary>
@@ -196,7 +196,7 @@ namespace Hypvmng
         }
         #endregion
 
-        #region public(VM操作コマンド/做ｽ・ｽ・ｽ-COMPLUSvirtman)
+        #region public(VM操作コマンド/COMPLUSvirtman)
         /// <summary>
         /// プロパティの一覧をタグ形式でファイルに書き出す
         /// </summary>

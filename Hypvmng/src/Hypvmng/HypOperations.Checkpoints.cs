@@ -198,8 +198,6 @@ namespace Hypvmng
 
             //Loop through all guests collecting all needed data
 
-            string tstr;
-
             foreach (System.Management.ManagementObject targetComputer in guestComputers)
             {
                 try
@@ -245,8 +243,7 @@ namespace Hypvmng
 
                         foreach (System.Management.ManagementObject synth in synthArr)
                         {
-                            tstr = synth["Address"].ToString();
-                            mGuestInfo.lstMacAddress.Add(tstr);
+                            mGuestInfo.lstMacAddress.Add(synth["Address"].ToString());
                         }
 
 

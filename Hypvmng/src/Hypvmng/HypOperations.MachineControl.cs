@@ -211,7 +211,6 @@ namespace Hypvmng
                             changeParams["ResourceSettings"] = new string[] { newPort.GetText(TextFormat.WmiDtd20) };
                             setfinalResult = NetWorkItems.m_virtualSystemService.InvokeMethod("AddResourceSettings", changeParams, null);
                         }
-                        uint ulTest = (uint)setfinalResult.Properties["ReturnValue"].Value;
                         if ((uint)setfinalResult.Properties["ReturnValue"].Value == WMI_JOB_STARTED)
                         {
                             if (!Utility.JobCompleted(setfinalResult, NetWorkItems.m_MngScope))
